@@ -40,7 +40,7 @@ namespace Galvavio.XF
                 MasterLog.Trace(format, obj1, obj2);
             }
         }
-        public void trace(string format, object[] obj1)
+        public void trace(string format, params object[] obj1)
         {
             if (MasterLog.logTraces == true)
             {

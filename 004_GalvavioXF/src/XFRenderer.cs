@@ -385,7 +385,7 @@ namespace Galvavio.XF {
 			// loadUrl().
 			if (t_renderer == null)	throw new Exception("You must first load a valid document using load() or loadUrl().");
 			updateRenderingProperties(t_renderer);
-			t_renderer.printTo(printerName, (XFCore.XfPrintMode)mode);
+			t_renderer.printTo(printerName, mode);
 		}
 
 		public void sendFax(FaxSender faxSender, FaxReceiver faxRecipient) {
@@ -421,13 +421,10 @@ namespace Galvavio.XF {
 			}
 		}
 
-		/// <summary>
-		/// The cast to IMergeContext fails at runtime if the context does not implement it.
-		/// </summary>
 		public void exportTo(XFMergeContext ctx) {
 			if (t_renderer == null)	throw new Exception("You must first load a valid document using load() or loadUrl().");
 			updateRenderingProperties(t_renderer);
-			t_renderer.exportToMergeContext((IMergeContext) ctx);
+			t_renderer.exportToMergeContext(ctx);
 		}
 
 		#endregion
@@ -486,10 +483,8 @@ namespace Galvavio.XF {
 		private XFCore instantiateEngine() => new XFCore();
 
 		private void updateRenderingProperties(XFCore renderer) {
-			// These casts rely on the public enum values matching the engine's enum values one for
-			// one.
-			renderer.outputFormat = (XFCore.XfOutputFormat)outputFormatVal;
-			renderer.inputFormat = (XFCore.XfInputFormat)inputFormatVal;
+			renderer.outputFormat = outputFormatVal;
+			renderer.inputFormat = inputFormatVal;
 			// Null settings are skipped so the engine keeps its own defaults; the timeout is
 			// always sent, including 0.
 			if (baseUrlVal != null) renderer.baseUrl = baseUrlVal;

@@ -4,7 +4,7 @@ using System.Messaging;
 using System.Security;
 using System.Security.Principal;
 using Galvavio.Core;
-using Interop.XFComLib;
+using XFComLib;
 
 namespace Galvavio.XF.Jobs
 {
