@@ -1,0 +1,183 @@
+/*
+ * STAND-IN for the Windows functions that the project imports from kernel32.dll and winspool.drv,
+ * which do not exist under Mono on Linux. Each assembly that imports them maps those DLL names to
+ * this library (libwin32.so) in its NAME.dll.config / NAME.exe.config. The functions do the same
+ * work on Linux: a monotonic counter, thread and process ids, the executable's path,
+ * LoadLibraryEx through dlopen, and a printer that writes each print job's bytes to a file in the
+ * print spool ($XF_SPOOL_DIR, else xf-spool in the temp folder), as the engine stand-ins do.
+ */
+#define _GNU_SOURCE
+#include <dirent.h>
+#include <dlfcn.h>
+#include <errno.h>
+#include <iconv.h>
+#include <limits.h>
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <sys/stat.h>
+#include <sys/syscall.h>
+#include <time.h>
+#include <unistd.h>
+
+static __thread int last_error;
+
+int GetLastError(void) { return last_error; }
+
+int QueryPerformanceFrequency(int64_t *frequency)
+{
+    *frequency = 1000000000;
+    return 1;
+}
+
+int QueryPerformanceCounter(int64_t *count)
+{
+    struct timespec now;
+    clock_gettime(CLOCK_MONOTONIC, &now);
+    *count = (int64_t)now.tv_sec * 1000000000 + now.tv_nsec;
+    return 1;
+}
+
+int GetCurrentThreadId(void) { return (int)syscall(SYS_gettid); }
+
+int GetCurrentProcessId(void) { return (int)getpid(); }
+
+/* Converts between UTF-8 and UTF-16LE; returns the output's length in bytes, or -1. */
+static int convert(const char *to, const char *from, const void *in, size_t in_len, void *out, size_t out_len)
+{
+    iconv_t cd = iconv_open(to, from);
+    char *src = (char *)in, *dst = out;
+    size_t left = out_len;
+    if (cd == (iconv_t)-1)
+        return -1;
+    size_t done = iconv(cd, &src, &in_len, &dst, &left);
+    iconv_close(cd);
+    return done == (size_t)-1 ? -1 : (int)(out_len - left);
+}
+
+/*
+ * The path of the running program. Under Mono the process is mono itself, so the managed program
+ * it runs (the first .exe argument) stands for the executable.
+ */
+int GetModuleFileName(void *module, uint16_t *buffer, int length)
+{
+    char cmdline[4096], path[PATH_MAX] = "";
+    FILE *f = fopen("/proc/self/cmdline", "rb");
+    size_t n = f ? fread(cmdline, 1, sizeof cmdline - 1, f) : 0;
+    if (f)
+        fclose(f);
+    cmdline[n] = 0;
+    for (char *arg = cmdline; arg < cmdline + n; arg += strlen(arg) + 1) {
+        size_t len = strlen(arg);
+        if (len > 4 && strcmp(arg + len - 4, ".exe") == 0 && realpath(arg, path))
+            break;
+        path[0] = 0;
+    }
+    if (!path[0] && readlink("/proc/self/exe", path, sizeof path - 1) < 0)
+        return 0;
+    int bytes = convert("UTF-16LE", "UTF-8", path, strlen(path), buffer, (size_t)(length - 1) * 2);
+    if (bytes < 0)
+        return 0;
+    buffer[bytes / 2] = 0;
+    return bytes / 2;
+}
+
+/* Loads a library by a UTF-16 path, '\' read as '/', so that later DllImports find it by name. */
+void *LoadLibraryExW(const uint16_t *file, void *reserved, int flags)
+{
+    char path[PATH_MAX];
+    size_t len = 0;
+    while (file[len])
+        len++;
+    int bytes = convert("UTF-8", "UTF-16LE", file, len * 2, path, sizeof path - 1);
+    if (bytes < 0)
+        return NULL;
+    path[bytes] = 0;
+    for (char *c = path; *c; c++)
+        if (*c == '\\')
+            *c = '/';
+    void *lib = dlopen(path, RTLD_NOW | RTLD_GLOBAL);
+    if (!lib)
+        last_error = 126; /* ERROR_MOD_NOT_FOUND */
+    return lib;
+}
+
+/* A printer is a folder of the spool; each document printed to it is the file <n>.prn there. */
+typedef struct {
+    char folder[PATH_MAX * 2];
+    FILE *document;
+} printer;
+
+typedef struct {
+    const char *name, *output_file, *data_type;
+} docinfo;
+
+static int fail(int error)
+{
+    last_error = error;
+    return 0;
+}
+
+int OpenPrinterA(const char *name, printer **handle, long defaults)
+{
+    const char *spool = getenv("XF_SPOOL_DIR");
+    const char *temp = getenv("TMPDIR");
+    char root[PATH_MAX];
+    if (!name || !*name || strchr(name, '/'))
+        return fail(1801); /* ERROR_INVALID_PRINTER_NAME */
+    if (spool)
+        snprintf(root, sizeof root, "%s", spool);
+    else
+        snprintf(root, sizeof root, "%s/xf-spool", temp ? temp : "/tmp");
+    printer *p = calloc(1, sizeof *p);
+    snprintf(p->folder, sizeof p->folder, "%s/%s", root, name);
+    if ((mkdir(root, 0777) && errno != EEXIST) || (mkdir(p->folder, 0777) && errno != EEXIST)) {
+        free(p);
+        return fail(errno);
+    }
+    *handle = p;
+    return 1;
+}
+
+int StartDocPrinterA(printer *p, int level, const docinfo *info)
+{
+    char path[PATH_MAX * 2 + 16];
+    int count = 0;
+    DIR *dir = opendir(p->folder);
+    struct dirent *entry;
+    while (dir && (entry = readdir(dir))) {
+        size_t len = strlen(entry->d_name);
+        count += len > 4 && strcmp(entry->d_name + len - 4, ".prn") == 0;
+    }
+    if (dir)
+        closedir(dir);
+    snprintf(path, sizeof path, "%s/%d.prn", p->folder, count + 1);
+    p->document = fopen(path, "wb");
+    return p->document ? 1 : fail(errno);
+}
+
+int StartPagePrinter(printer *p) { return p->document ? 1 : fail(6); }
+
+int WritePrinter(printer *p, const void *bytes, int count, int *written)
+{
+    *written = p->document ? (int)fwrite(bytes, 1, (size_t)count, p->document) : 0;
+    return *written == count ? 1 : fail(p->document ? EIO : 6);
+}
+
+int EndPagePrinter(printer *p) { return 1; }
+
+int EndDocPrinter(printer *p)
+{
+    int closed = p->document && fclose(p->document) == 0;
+    p->document = NULL;
+    return closed ? 1 : fail(EIO);
+}
+
+int ClosePrinter(printer *p)
+{
+    if (p->document)
+        fclose(p->document);
+    free(p);
+    return 1;
+}

@@ -1,0 +1,73 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Microsoft.Win32;
+using Xunit;
+
+// Several tests change HKLM values that every engine object reads, so none run in parallel.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace XF.Tests
+{
+    /// <summary>Runs the built programs (bin/ at the root) with mono in a child process.</summary>
+    static class Programs
+    {
+        public static readonly string Bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "bin"));
+
+        public class Result
+        {
+            public string Output, Error;
+        }
+
+        public static Result Run(string workDir, string program, params string[] args)
+        {
+            string arguments = "\"" + Path.Combine(Bin, program) + "\"";
+            foreach (string arg in args)
+                arguments += " \"" + arg + "\"";
+            ProcessStartInfo start = new ProcessStartInfo("mono", arguments)
+            {
+                WorkingDirectory = workDir,
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            using (Process process = Process.Start(start))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                Result result = new Result { Output = process.StandardOutput.ReadToEnd() };
+                result.Error = error.Result;
+                Assert.True(process.WaitForExit(60000), program + " did not end");
+                return result;
+            }
+        }
+
+        /// <summary>A new empty folder for one test's files.</summary>
+        public static string TempFolder()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "xf-tests", Guid.NewGuid().ToString("N"))).FullName;
+        }
+    }
+
+    /// <summary>Sets values under an HKLM key for one test and removes them again.</summary>
+    class RegistryValues : IDisposable
+    {
+        readonly string key;
+        readonly string[] names;
+
+        public RegistryValues(string key, params string[] namesAndValues)
+        {
+            this.key = key;
+            names = new string[namesAndValues.Length / 2];
+            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(key))
+                for (int i = 0; i < namesAndValues.Length; i += 2)
+                    k.SetValue(names[i / 2] = namesAndValues[i], namesAndValues[i + 1]);
+        }
+
+        public void Dispose()
+        {
+            using (RegistryKey k = Registry.LocalMachine.OpenSubKey(key, true))
+                foreach (string name in names)
+                    k.DeleteValue(name, false);
+        }
+    }
+}
