@@ -64,5 +64,83 @@ namespace XF.Tests
             Assert.Matches(@"(?m)^rnet\.exe {17}[ 0-9A-F]{5}/[0-9A-F ]{5}.{24}  TRACE: \[ XFWrapper\.XFWrapper$", trace);
             Assert.Contains("TRACE: ] XFWrapper.render(url,outputFileName)", trace);
         }
+
+        [Fact]
+        public void MergeNetMergesTheInputsInCommandLineOrder()
+        {
+            string dir = Programs.TempFolder();
+            foreach (string name in new[] { "a", "b", "c" })
+                File.WriteAllText(Path.Combine(dir, name + ".fo"), Documents.Fo(name.ToUpper()));
+
+            Programs.Result run = Programs.Run(dir, "Merge.NET.exe", "out.txt", "-t", "2", "c.fo", "a.fo", "b.fo");
+
+            Assert.Contains("Rendering 3 files on 2 thread(s) in " + Path.Combine(dir, "out.txt"), run.Output);
+            Assert.EndsWith("Done.\n", run.Output);
+            Assert.Equal("XF TEXT 1 page(s)\nC\nXF TEXT 1 page(s)\nA\nXF TEXT 1 page(s)\nB\n", File.ReadAllText(Path.Combine(dir, "out.txt")));
+        }
+
+        [Fact]
+        public void MergeNetSkipsAnInputThatFailsToLoadAndPrintsTheUsage()
+        {
+            string dir = Programs.TempFolder();
+            File.WriteAllText(Path.Combine(dir, "a.fo"), Documents.Fo("A"));
+            File.WriteAllText(Path.Combine(dir, "bad.fo"), Documents.Malformed);
+
+            Programs.Result run = Programs.Run(dir, "Merge.NET.exe", "out.pdf", "bad.fo", "a.fo");
+
+            Assert.Contains("0 - Exception occured during load: ", run.Output);
+            Assert.Equal("XF PDF 1 page(s)\nA\n", File.ReadAllText(Path.Combine(dir, "out.pdf")));
+            Assert.Contains("Usage Merge.NET.exe outputFile [-t threadCount]", Programs.Run(dir, "Merge.NET.exe", "out.pdf").Error);
+        }
+
+        [Fact]
+        public void RunDalRunsAJobAndWritesItsOutputAndLog()
+        {
+            string dir = Programs.TempFolder();
+            File.WriteAllText(Path.Combine(dir, "job.xml"), "<job/>");
+            File.WriteAllText(Path.Combine(dir, "a.fo"), Documents.Fo("A"));
+            File.WriteAllText(Path.Combine(dir, "b.fo"), Documents.Fo("B"));
+
+            Programs.Result run = Programs.Run(dir, "RunDAL.exe", "/job:job.xml", "/out:out.pdf", "/log:log.xml", "/add:a.fo,b.fo");
+
+            Assert.Contains("Done!", run.Output);
+            Assert.Equal("XF PDF 1 page(s)\nA\nXF PDF 1 page(s)\nB\n", File.ReadAllText(Path.Combine(dir, "out.pdf")));
+            Galvavio.XF.Log log = (Galvavio.XF.Log)new System.Xml.Serialization.XmlSerializer(typeof(Galvavio.XF.Log)).Deserialize(new StringReader(File.ReadAllText(Path.Combine(dir, "log.xml"))));
+            Assert.Equal(4, log.events.Length);
+        }
+
+        [Fact]
+        public void RunDalNamesTheOutputAfterTheJobAndNeedsAJob()
+        {
+            string dir = Programs.TempFolder();
+            File.WriteAllText(Path.Combine(dir, "job.xml"), "<job/>");
+            File.WriteAllText(Path.Combine(dir, "a.fo"), Documents.Fo("A"));
+
+            Programs.Result silent = Programs.Run(dir, "RunDAL.exe", "/job:job.xml", "/s", "/add:a.fo");
+            Assert.Equal("Done!\n", silent.Output);
+            Assert.Equal("XF PDF 1 page(s)\nA\n", File.ReadAllText(Path.Combine(dir, "job.pdf")));
+
+            Assert.Contains("Warning: Output file parameter is not set!", Programs.Run(dir, "RunDAL.exe", "/job:job.xml").Output);
+            Programs.Result noJob = Programs.Run(dir, "RunDAL.exe", "/out:x.pdf");
+            Assert.Contains("Error: Input XML DAL job file!", noJob.Output);
+            Assert.DoesNotContain("Done!", noJob.Output);
+            Assert.False(File.Exists(Path.Combine(dir, "x.pdf")));
+        }
+
+        [Fact]
+        public void RunDalArgumentsTakeEverySwitchForm()
+        {
+            RunDAL.Arguments args = new RunDAL.Arguments(new[] { "/job:C:\\a b.xml", "-out=\"o.pdf\"", "--log", "'l.xml'", "/s", "/JOB:second", "stray", "/add:x,y", "/last" });
+
+            Assert.Equal("C:\\a b.xml", args["job"]);
+            Assert.Equal("o.pdf", args["out"]);
+            Assert.Equal("l.xml", args["log"]);
+            Assert.Equal("true", args["s"]);
+            Assert.Equal("x,y", args["add"]);
+            Assert.Equal("true", args["last"]);
+            Assert.True(args.findParameter("LAST"));
+            Assert.Null(args["stray"]);
+            Assert.False(args.findParameter("missing"));
+        }
     }
 }
