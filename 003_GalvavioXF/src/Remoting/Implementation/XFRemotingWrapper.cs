@@ -206,7 +206,7 @@ namespace Galvavio.XF.Remoting.Implementation {
 			IRemoteXF remoting = initializeClientConnection(out local);
 			if (local) {
 				engine.useLoadBalancing = false;
-				engine.Render(url, outputFileName);
+				engine.RenderUrl(url, outputFileName);
 				return;
 			}
 			using(TraceScope traceScope = new TraceScope("XFRemotingWrapper.ConvertUrl(url,outputFileName,engine) " + logServerMessage())) {
