@@ -24,8 +24,9 @@ namespace Galvavio.XF
 	}
 
 
+	// XmlRoot stays before Obsolete: XmlSerializer stops reading a type's attributes at Obsolete.
+	[XmlRootAttribute("log", Namespace="http://www.galvavio.com/xlog")]
 	[Obsolete("Use instead the same class from Galvavio.XF.x.x.dll")]
-	[XmlRootAttribute("log", Namespace="http://xlog.example/xlog")]
 	public class Log
 	{
 		[XmlElement("event")]

@@ -7,6 +7,7 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 using Galvavio.XF.Jobs;
 using System.Messaging;
+using System.Threading;
 
 using Galvavio.XF;
 
@@ -167,6 +168,67 @@ namespace Galvavio.XF
 
         [DllImport("XFSrvLib.dll", CharSet = CharSet.Unicode)]
         public static extern int closeMergeContext(IntPtr ctxCookie);
+    }
+
+    /// <summary>
+    /// Executes the jobs that Job.Dispatch sends to the normal queue, on GetThreadsPerQueue()
+    /// threads. Each job gets its own Logger; a job that fails is logged there and the thread goes
+    /// on with the next one.
+    /// </summary>
+    public class XFJobRunner
+    {
+        private Thread[] threads;
+        private volatile bool running;
+
+        public void Start()
+        {
+            running = true;
+            threads = new Thread[Settings.GetThreadsPerQueue()];
+            for (int i = 0; i != threads.Length; i++)
+            {
+                threads[i] = new Thread(new ThreadStart(Run));
+                threads[i].IsBackground = true;
+                threads[i].Start();
+            }
+        }
+
+        /// <summary>
+        /// Lets the jobs being executed end, then returns.
+        /// </summary>
+        public void Stop()
+        {
+            running = false;
+            foreach (Thread thread in threads)
+                thread.Join();
+        }
+
+        private void Run()
+        {
+            MessageQueue queue = new MessageQueue(Settings.GetNormalQueueName());
+            queue.Formatter = new BinaryMessageFormatter();
+            while (running)
+            {
+                IJob job;
+                try
+                {
+                    job = (IJob)queue.Receive(TimeSpan.FromSeconds(1)).Body;
+                }
+                catch (MessageQueueException)
+                {
+                    // No job arrived in time.
+                    continue;
+                }
+                job.Logger = new Logger();
+                try
+                {
+                    job.Execute();
+                }
+                catch (Exception e)
+                {
+                    job.Logger.Log(e);
+                }
+            }
+        }
     }
 }
 

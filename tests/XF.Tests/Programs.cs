@@ -12,7 +12,7 @@ namespace XF.Tests
     /// <summary>Runs the built programs (bin/ at the root) with mono in a child process.</summary>
     static class Programs
     {
-        public static readonly string Bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "bin"));
+        public static readonly string Bin = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Programs).Assembly.Location), "..", "..", "..", "bin"));
 
         public class Result
         {
@@ -48,26 +48,37 @@ namespace XF.Tests
         }
     }
 
-    /// <summary>Sets values under an HKLM key for one test and removes them again.</summary>
+    /// <summary>
+    /// Sets values under an HKLM key for one test and removes them again. Mono keeps a key's values
+    /// per spelling of its path (with or without a trailing backslash, as the code reads them) and
+    /// writes them to disk late, so both spellings are written and flushed at once.
+    /// </summary>
     class RegistryValues : IDisposable
     {
-        readonly string key;
-        readonly string[] names;
+        readonly string[] keys;
+        readonly object[] namesAndValues;
 
-        public RegistryValues(string key, params string[] namesAndValues)
+        public RegistryValues(string key, params object[] namesAndValues)
         {
-            this.key = key;
-            names = new string[namesAndValues.Length / 2];
-            using (RegistryKey k = Registry.LocalMachine.CreateSubKey(key))
-                for (int i = 0; i < namesAndValues.Length; i += 2)
-                    k.SetValue(names[i / 2] = namesAndValues[i], namesAndValues[i + 1]);
+            keys = new[] { key, key + "\\" };
+            this.namesAndValues = namesAndValues;
+            Write(true);
         }
 
-        public void Dispose()
+        public void Dispose() => Write(false);
+
+        void Write(bool set)
         {
-            using (RegistryKey k = Registry.LocalMachine.OpenSubKey(key, true))
-                foreach (string name in names)
-                    k.DeleteValue(name, false);
+            foreach (string key in keys)
+                using (RegistryKey k = Registry.LocalMachine.CreateSubKey(key))
+                {
+                    for (int i = 0; i < namesAndValues.Length; i += 2)
+                        if (set)
+                            k.SetValue((string)namesAndValues[i], namesAndValues[i + 1]);
+                        else
+                            k.DeleteValue((string)namesAndValues[i], false);
+                    k.Flush();
+                }
         }
     }
 }

@@ -59,7 +59,7 @@ namespace Galvavio.XF.Jobs
 			extByMime.Add("image/jpeg"               , 3);
 			extByMime.Add("image/png"                , 4);
 			extByMime.Add("image/tiff"               , 5);
-			extByMime.Add("image/postscript"         , 6);
+			extByMime.Add("application/postscript"   , 6);
 			extByMime.Add("application/vnd.hp-PCL"   , 7);
 			extByMime.Add("image/svg+xml"            , 8);
 			extByMime.Add("text/html"                , 9);

@@ -69,6 +69,7 @@ namespace Galvavio.XF.Jobs
 				XFRenderer renderer = this.CreateAndInitializeEngine();
 
 				renderer.render(istream, ostream);
+				ostream.Position = 0;
 				this.Output.SetOutput(ostream, this.Description, renderer.outputMimeType);
 			}
 			finally
