@@ -7,19 +7,13 @@
  * print spool ($XF_SPOOL_DIR, else xf-spool in the temp folder), as the engine stand-ins do.
  */
 #define _GNU_SOURCE
-#include <dirent.h>
 #include <dlfcn.h>
-#include <errno.h>
 #include <iconv.h>
-#include <limits.h>
 #include <stdint.h>
-#include <stdio.h>
-#include <stdlib.h>
-#include <string.h>
-#include <sys/stat.h>
 #include <sys/syscall.h>
 #include <time.h>
 #include <unistd.h>
+#include "../spool.h"
 
 static __thread int last_error;
 
@@ -121,20 +115,13 @@ static int fail(int error)
 
 int OpenPrinterA(const char *name, printer **handle, long defaults)
 {
-    const char *spool = getenv("XF_SPOOL_DIR");
-    const char *temp = getenv("TMPDIR");
-    char root[PATH_MAX];
     if (!name || !*name || strchr(name, '/'))
         return fail(1801); /* ERROR_INVALID_PRINTER_NAME */
-    if (spool)
-        snprintf(root, sizeof root, "%s", spool);
-    else
-        snprintf(root, sizeof root, "%s/xf-spool", temp ? temp : "/tmp");
     printer *p = calloc(1, sizeof *p);
-    snprintf(p->folder, sizeof p->folder, "%s/%s", root, name);
-    if ((mkdir(root, 0777) && errno != EEXIST) || (mkdir(p->folder, 0777) && errno != EEXIST)) {
+    int error = spool_folder(name, p->folder, sizeof p->folder);
+    if (error) {
         free(p);
-        return fail(errno);
+        return fail(error);
     }
     *handle = p;
     return 1;
@@ -142,17 +129,8 @@ int OpenPrinterA(const char *name, printer **handle, long defaults)
 
 int StartDocPrinterA(printer *p, int level, const docinfo *info)
 {
-    char path[PATH_MAX * 2 + 16];
-    int count = 0;
-    DIR *dir = opendir(p->folder);
-    struct dirent *entry;
-    while (dir && (entry = readdir(dir))) {
-        size_t len = strlen(entry->d_name);
-        count += len > 4 && strcmp(entry->d_name + len - 4, ".prn") == 0;
-    }
-    if (dir)
-        closedir(dir);
-    snprintf(path, sizeof path, "%s/%d.prn", p->folder, count + 1);
+    char path[sizeof p->folder + 16];
+    spool_next_job(p->folder, path, sizeof path);
     p->document = fopen(path, "wb");
     return p->document ? 1 : fail(errno);
 }

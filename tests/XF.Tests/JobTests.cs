@@ -83,7 +83,7 @@ namespace XF.Tests
         }
 
         [Fact]
-        public void AnEmailJobMailsTheRenderingAsAnAttachment()
+        public async System.Threading.Tasks.Task AnEmailJobMailsTheRenderingAsAnAttachment()
         {
             SmtpListener smtp = new SmtpListener();
             EmailMessage.SmtpServer = "127.0.0.1";
@@ -94,7 +94,7 @@ namespace XF.Tests
                 OutputFormatType = RenderingJob.OutputFormat.POSTSCRIPT,
             }.Execute();
 
-            string message = smtp.Message.Result;
+            string message = await smtp.Message;
             Assert.Contains("Subject: Report", message);
             Assert.Matches("name=\"?[^\"\\n]*\\.ps\"?", message);
             Assert.Contains(Convert.ToBase64String(Encoding.UTF8.GetBytes("XF POSTSCRIPT 1 page(s)\nMailed\n")), message.Replace("\n", ""));

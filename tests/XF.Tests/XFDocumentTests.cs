@@ -45,6 +45,18 @@ namespace XF.Tests
         }
 
         [Fact]
+        public void RendersAPageOnlyInProcess()
+        {
+            using (XFDocument doc = new XFDocument())
+            using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(10, 10))
+            using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bitmap))
+            {
+                doc.Load(Documents.Fo("Hello"));
+                Assert.Equal("Rendering to a System.Drawing.Graphics object is supported only in inproc mode.", Assert.ThrowsAny<Exception>(() => doc.RenderPage(g, 0)).Message);
+            }
+        }
+
+        [Fact]
         public void PrintsAndFaxesTheLoadedDocument()
         {
             string spool = Spool.Use();

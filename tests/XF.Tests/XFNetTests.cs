@@ -86,7 +86,9 @@ namespace XF.Tests
                 renderer.exportTo(output);
                 Assert.Equal("XF PDF 1 page(s)\nStream\n", Text(output));
 
-                renderer.loadUrl(Path.Combine(spool, "out.pdf").Replace("out.pdf", "in.fo").Length > 0 ? WriteFo(spool, "Url") : null);
+                string url = Path.Combine(spool, "in.fo");
+                File.WriteAllText(url, Documents.Fo("Url"));
+                renderer.loadUrl(url);
                 renderer.printTo("Office", XFRenderer.PrintMode.PCL);
                 Assert.Equal("XF PDF 1 page(s)\nUrl\n", Spool.Read(spool, "Office", "1.prn"));
 
@@ -94,13 +96,6 @@ namespace XF.Tests
                 renderer.sendFax(new FaxSender { Name = "Me" }, new FaxReceiver { FaxNumber = "5550100" });
                 Assert.Equal("XF PDF 1 page(s)\nUrl\n", Spool.Read(spool, "fax", "5550100.fax"));
             }
-        }
-
-        static string WriteFo(string dir, string text)
-        {
-            string path = Path.Combine(dir, text + ".fo");
-            File.WriteAllText(path, Documents.Fo(text));
-            return path;
         }
 
         [Fact]
