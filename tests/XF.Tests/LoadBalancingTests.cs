@@ -34,20 +34,31 @@ namespace XF.Tests
                     new RegistryValues(@"SOFTWARE\Galvavio\Remoting\Client\Servers", "tcp://localhost:" + port, ""),
                     new RegistryValues(@"SOFTWARE\Galvavio\Remoting\Client", "Use Remote Servers", "true", "Use LocalHost", useLocalHost),
                 };
-                process = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Programs.Bin, "Galvavio.XF.Example.exe") + "\" serve")
+                try
                 {
-                    WorkingDirectory = folder,
-                    UseShellExecute = false,
-                    RedirectStandardInput = true,
-                    RedirectStandardOutput = true,
-                });
-                Assert.StartsWith("Serving", process.StandardOutput.ReadLine());
+                    process = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(Programs.Bin, "Galvavio.XF.Example.exe") + "\" serve")
+                    {
+                        WorkingDirectory = folder,
+                        UseShellExecute = false,
+                        RedirectStandardInput = true,
+                        RedirectStandardOutput = true,
+                    });
+                    Assert.StartsWith("Serving", process.StandardOutput.ReadLine());
+                }
+                catch
+                {
+                    Dispose();
+                    throw;
+                }
             }
 
             public void Dispose()
             {
-                process.StandardInput.Close();
-                process.WaitForExit(10000);
+                if (process != null && !process.HasExited)
+                {
+                    process.StandardInput.Close();
+                    process.WaitForExit(10000);
+                }
                 foreach (RegistryValues v in values)
                     v.Dispose();
             }
