@@ -172,8 +172,9 @@ namespace Galvavio.XF
 
     /// <summary>
     /// Executes the jobs that Job.Dispatch sends to the normal queue, on GetThreadsPerQueue()
-    /// threads. Each job gets its own Logger; a job that fails is logged there and the thread goes
-    /// on with the next one.
+    /// threads. Each job gets a Logger; a job that fails is logged there and the thread goes on
+    /// with the next one. The queue name and each thread's Logger are read from the settings once,
+    /// at Start.
     /// </summary>
     public class XFJobRunner
     {
@@ -183,10 +184,12 @@ namespace Galvavio.XF
         public void Start()
         {
             running = true;
+            string queueName = Settings.GetNormalQueueName();
             threads = new Thread[Settings.GetThreadsPerQueue()];
             for (int i = 0; i != threads.Length; i++)
             {
-                threads[i] = new Thread(new ThreadStart(Run));
+                Logger logger = new Logger();
+                threads[i] = new Thread(delegate() { Run(queueName, logger); });
                 threads[i].IsBackground = true;
                 threads[i].Start();
             }
@@ -202,9 +205,9 @@ namespace Galvavio.XF
                 thread.Join();
         }
 
-        private void Run()
+        private void Run(string queueName, Logger logger)
         {
-            MessageQueue queue = new MessageQueue(Settings.GetNormalQueueName());
+            MessageQueue queue = new MessageQueue(queueName);
             queue.Formatter = new BinaryMessageFormatter();
             while (running)
             {
@@ -218,7 +221,7 @@ namespace Galvavio.XF
                     // No job arrived in time.
                     continue;
                 }
-                job.Logger = new Logger();
+                job.Logger = logger;
                 try
                 {
                     job.Execute();

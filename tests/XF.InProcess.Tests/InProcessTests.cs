@@ -12,9 +12,13 @@ using XFRenderer = xfnet::Galvavio.XF.XFRenderer;
 namespace XF.Tests
 {
     /// <summary>Every job here runs through the in-process engine, XFSrvLib.dll.</summary>
-    public class InProcessTests
+    public class InProcessTests : IDisposable
     {
         static readonly string Dir = Path.GetDirectoryName(typeof(InProcessTests).Assembly.Location);
+
+        readonly MachineLock machine = new MachineLock();
+
+        public void Dispose() => machine.Dispose();
 
         static InProcessTests()
         {

@@ -17,14 +17,19 @@ namespace XF.Tests
             Environment.SetEnvironmentVariable("MONO_MESSAGING_PROVIDER", "rabbitmq");
         }
 
+        /// <summary>The text of a file that the runner writes, once it is done (or a timeout).</summary>
         static string WaitFor(string path, Encoding encoding, Func<string, bool> done)
         {
             for (int i = 0; i != 300; i++, Thread.Sleep(100))
-                if (File.Exists(path))
+                try
                 {
                     string text = File.ReadAllText(path, encoding);
                     if (done(text))
                         return text;
+                }
+                catch (IOException)
+                {
+                    // Not there yet, or still being written.
                 }
             throw new TimeoutException(path);
         }
@@ -38,23 +43,24 @@ namespace XF.Tests
             using (new RegistryValues(@"SOFTWARE\Galvavio\XFJobsServer", "Normal Queue Name", @".\Private$\XFTest" + Guid.NewGuid().ToString("N")))
             using (new RegistryValues(@"SOFTWARE\Galvavio\Core", "Log File Name", log))
             {
+                // Dispatched first: Mono's registry must not be read from two threads at once.
+                new RenderingJob { Input = new FileInput(Path.Combine(dir, "missing.fo")), Output = new FileOutput(Path.Combine(dir, "none.pdf")) }.Dispatch();
+                new RenderingJob { Input = new FileInput(Path.Combine(dir, "in.fo")), Output = new FileOutput(Path.Combine(dir, "file.pdf")) }.Dispatch();
+                new RenderingJob { Input = new StreamInput(new MemoryStream(Encoding.UTF8.GetBytes(Documents.Fo("Stream")))), Output = new FileOutput(Path.Combine(dir, "stream.ps")), OutputFormatType = RenderingJob.OutputFormat.POSTSCRIPT }.Dispatch();
                 XFJobRunner runner = new XFJobRunner();
                 runner.Start();
                 try
                 {
-                    new RenderingJob { Input = new FileInput(Path.Combine(dir, "missing.fo")), Output = new FileOutput(Path.Combine(dir, "none.pdf")) }.Dispatch();
-                    new RenderingJob { Input = new FileInput(Path.Combine(dir, "in.fo")), Output = new FileOutput(Path.Combine(dir, "file.pdf")) }.Dispatch();
-                    new RenderingJob { Input = new StreamInput(new MemoryStream(Encoding.UTF8.GetBytes(Documents.Fo("Stream")))), Output = new FileOutput(Path.Combine(dir, "stream.ps")), OutputFormatType = RenderingJob.OutputFormat.POSTSCRIPT }.Dispatch();
 
                     Assert.Contains("ERR  : Could not find file", WaitFor(log, Encoding.Unicode, text => text.Contains("ERR")));
                     Assert.Equal("XF PDF 1 page(s)\nFile\n", WaitFor(Path.Combine(dir, "file.pdf"), Encoding.UTF8, text => text.Length > 0));
+                    Assert.Equal("XF POSTSCRIPT 1 page(s)\nStream\n", WaitFor(Path.Combine(dir, "stream.ps"), Encoding.UTF8, text => text.Length > 0));
                 }
                 finally
                 {
                     runner.Stop();
                 }
             }
-            Assert.Equal("XF POSTSCRIPT 1 page(s)\nStream\n", File.ReadAllText(Path.Combine(dir, "stream.ps")));
             Assert.False(File.Exists(Path.Combine(dir, "none.pdf")));
         }
 

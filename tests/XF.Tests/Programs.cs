@@ -57,6 +57,7 @@ namespace XF.Tests
     {
         readonly string[] keys;
         readonly object[] namesAndValues;
+        readonly MachineLock machine = new MachineLock();
 
         public RegistryValues(string key, params object[] namesAndValues)
         {
@@ -65,7 +66,11 @@ namespace XF.Tests
             Write(true);
         }
 
-        public void Dispose() => Write(false);
+        public void Dispose()
+        {
+            Write(false);
+            machine.Dispose();
+        }
 
         void Write(bool set)
         {
