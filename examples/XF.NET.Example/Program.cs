@@ -17,6 +17,9 @@ namespace XF.NET.Example
                 Console.WriteLine("Running the jobs of {0}; press Enter to stop.", Settings.GetNormalQueueName());
                 Console.ReadLine();
                 runner.Stop();
+                // Under Mono the message broker's client keeps threads of its own that would keep
+                // the process alive.
+                Environment.Exit(0);
                 return 0;
             }
             if (args.Length != 2)
