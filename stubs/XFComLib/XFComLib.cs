@@ -234,6 +234,19 @@ namespace XFComLib
             return new COMException(e.Message, e);
         }
 
+        /// <summary>Loads a document; a failure is logged and thrown with the parser's message.</summary>
+        internal Document Load(object input, bool isUrl)
+        {
+            try
+            {
+                return Document.Load(input, isUrl);
+            }
+            catch (Exception e)
+            {
+                throw Fail(e);
+            }
+        }
+
         internal string Xml
         {
             get
@@ -300,14 +313,7 @@ namespace XFComLib
         void Load(object input, bool isUrl)
         {
             document = null;
-            try
-            {
-                document = Document.Load(input, isUrl);
-            }
-            catch (Exception e)
-            {
-                throw events.Fail(e);
-            }
+            document = events.Load(input, isUrl);
         }
 
         Document Loaded
@@ -430,29 +436,14 @@ namespace XFComLib
         /// <summary>Takes the job XML (a string or a stream) and the output (a path or a stream).</summary>
         public void begin(object jobXml, object output)
         {
-            try
-            {
-                Document.Load(jobXml, false);
-            }
-            catch (Exception e)
-            {
-                throw events.Fail(e);
-            }
+            events.Load(jobXml, false);
             this.output = output;
         }
 
         /// <summary>Renders a document (a path or a stream) with its properties "k=v;k=v".</summary>
         public void addDocument(object document, string properties)
         {
-            Document doc;
-            try
-            {
-                doc = Document.Load(document, document is string);
-            }
-            catch (Exception e)
-            {
-                throw events.Fail(e);
-            }
+            Document doc = events.Load(document, document is string);
             string id = null;
             foreach (string pair in (properties ?? "").Split(';'))
                 if (pair.StartsWith("id="))

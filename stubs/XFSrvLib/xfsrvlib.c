@@ -238,6 +238,14 @@ static HRESULT get_log_xml(engine_log *log, uint16_t **val)
     return S_OK;
 }
 
+/* Logs and fails with a load's error message, which it frees. */
+static HRESULT log_load_failure(engine_log *log, char *error)
+{
+    HRESULT hr = log_fail(log, error);
+    free(error);
+    return hr;
+}
+
 /* ---- documents and rendering ---------------------------------------------------------------- */
 
 typedef struct {
@@ -372,6 +380,13 @@ static const char *format_name(int format)
     static const char *names[] = { NULL, "BITMAP", "GIF", "PNG", "JPEG", "PDF", "PDF", "HTML", "POSTSCRIPT",
         "SVG", "TIFF", "PCL", "LAYOUT", "AFP", "ZLAYOUT", "TEXT", "XSLFO", "XPS", "IOCA", "INX", "XSL" };
     return format > 0 && format <= 20 ? names[format] : "PDF";
+}
+
+static void log_rendered(engine_log *log, const document *doc)
+{
+    char event[64];
+    snprintf(event, sizeof event, "Rendered %d page(s)", doc->page_count);
+    log_event(log, "Information", event);
 }
 
 static void render(const document *doc, int format, buffer *out)
@@ -510,11 +525,7 @@ static HRESULT loaded(engine *e, document *doc, char *error)
     current = e;
     free_document(e->doc);
     e->doc = doc;
-    if (doc)
-        return S_OK;
-    HRESULT hr = log_fail(&e->log, error);
-    free(error);
-    return hr;
+    return doc ? S_OK : log_load_failure(&e->log, error);
 }
 
 HRESULT loadXml(engine *e, const uint16_t *xml)
@@ -607,9 +618,7 @@ static HRESULT render_loaded(engine *e, int format, buffer *out)
         e->image_names[e->image_count] = strdup(name);
         e->image_data[e->image_count++] = data;
     }
-    char event[64];
-    snprintf(event, sizeof event, "Rendered %d page(s)", e->doc->page_count);
-    log_event(&e->log, "Information", event);
+    log_rendered(&e->log, e->doc);
     return S_OK;
 }
 
@@ -804,11 +813,8 @@ static HRESULT dal_begin(dal_job *d, buffer *xml, const char *encoding, const ui
     char *error = NULL;
     document *doc = load(xml, encoding, NULL, &error);
     free(xml->data);
-    if (!doc) {
-        HRESULT hr = log_fail(&d->log, error);
-        free(error);
-        return hr;
-    }
+    if (!doc)
+        return log_load_failure(&d->log, error);
     free_document(doc);
     d->output_path = utf8(path);
     d->output_stream = as_stream(stream);
@@ -859,15 +865,11 @@ static HRESULT dal_add(dal_job *d, buffer *xml, const char *url, const uint16_t 
     char *error = NULL, *props = utf8(properties), *id = props ? strstr(props, "id=") : NULL;
     document *doc = load(xml, NULL, url, &error);
     if (!doc) {
-        HRESULT hr = log_fail(&d->log, error);
-        free(error);
         free(props);
-        return hr;
+        return log_load_failure(&d->log, error);
     }
     render(doc, 5, &d->renderings);
-    char event[64];
-    snprintf(event, sizeof event, "Rendered %d page(s)", doc->page_count);
-    log_event(&d->log, "Information", event);
+    log_rendered(&d->log, doc);
     id = id ? id + 3 : "";
     append(&d->ids, id, strcspn(id, ";"));
     append(&d->ids, "", 1);
