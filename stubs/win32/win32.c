@@ -3,11 +3,13 @@
  * which do not exist under Mono on Linux. Each assembly that imports them maps those DLL names to
  * this library (libwin32.so) in its NAME.dll.config / NAME.exe.config. The functions do the same
  * work on Linux: a monotonic counter, thread and process ids, the executable's path,
- * LoadLibraryEx through dlopen, and a printer that writes each print job's bytes to a file in the
- * print spool ($XF_SPOOL_DIR, else xf-spool in the temp folder), as the engine stand-ins do.
+ * LoadLibraryEx through dlopen, semaphores that Mono can wait on, and a printer that writes each
+ * print job's bytes to a file in the print spool ($XF_SPOOL_DIR, else xf-spool in the temp folder),
+ * as the engine stand-ins do.
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
+#include <errno.h>
 #include <iconv.h>
 #include <stdint.h>
 #include <sys/syscall.h>
@@ -95,6 +97,59 @@ void *LoadLibraryExW(const uint16_t *file, void *reserved, int flags)
     if (!lib)
         last_error = 126; /* ERROR_MOD_NOT_FOUND */
     return lib;
+}
+
+/*
+ * Semaphores. Mono crashes waiting on a handle that it did not make, so a semaphore is Mono's own
+ * System.Threading.Semaphore, made and released through Mono's embedding API, which the mono
+ * executable exports to the libraries it loads.
+ */
+extern void *mono_domain_get(void);
+extern void *mono_assembly_load_with_partial_name(const char *name, int *status);
+extern void *mono_assembly_get_image(void *assembly);
+extern void *mono_class_from_name(void *image, const char *name_space, const char *name);
+extern void *mono_class_get_parent(void *klass);
+extern void *mono_class_get_method_from_name(void *klass, const char *name, int param_count);
+extern void *mono_object_new(void *domain, void *klass);
+extern void *mono_object_unbox(void *obj);
+extern void *mono_string_new(void *domain, const char *text);
+extern void *mono_runtime_invoke(void *method, void *obj, void **params, void **exc);
+extern uint32_t mono_gchandle_new(void *obj, int pinned);
+
+static void *semaphore_class(void)
+{
+    void *system = mono_assembly_load_with_partial_name("System", NULL);
+    return system ? mono_class_from_name(mono_assembly_get_image(system), "System.Threading", "Semaphore") : NULL;
+}
+
+void *CreateSemaphore(void *attributes, int initial, int maximum, const char *name)
+{
+    void *klass = semaphore_class(), *exc = NULL;
+    if (!klass)
+        return (void *)-1;
+    void *domain = mono_domain_get(), *semaphore = mono_object_new(domain, klass);
+    void *args[] = { &initial, &maximum, name ? mono_string_new(domain, name) : NULL };
+    mono_runtime_invoke(mono_class_get_method_from_name(klass, ".ctor", name ? 3 : 2), semaphore, args, &exc);
+    if (exc)
+        return (void *)-1;
+    mono_gchandle_new(semaphore, 0);
+    void *handle = mono_runtime_invoke(mono_class_get_method_from_name(mono_class_get_parent(klass), "get_Handle", 0), semaphore, NULL, &exc);
+    return exc ? (void *)-1 : *(void **)mono_object_unbox(handle);
+}
+
+int ReleaseSemaphore(void *handle, int count, intptr_t *previous)
+{
+    void *klass = semaphore_class(), *exc = NULL;
+    int before = 0;
+    void *args[] = { &handle, &count, &before };
+    void *released = klass ? mono_runtime_invoke(mono_class_get_method_from_name(klass, "ReleaseSemaphore_internal", 3), NULL, args, &exc) : NULL;
+    if (!released || exc || !*(uint8_t *)mono_object_unbox(released)) {
+        errno = 298; /* ERROR_TOO_MANY_POSTS */
+        return 0;
+    }
+    if (previous)
+        *previous = before;
+    return 1;
 }
 
 /* A printer is a folder of the spool; each document printed to it is the file <n>.prn there. */
