@@ -433,11 +433,20 @@ namespace XFComLib
 
         public void setProperty(string name, string value) { properties[name] = value; }
 
-        /// <summary>Takes the job XML (a string or a stream) and the output (a path or a stream).</summary>
+        /// <summary>
+        /// Takes the job XML (a string or a stream), which it renders first, and the output (a path
+        /// or a stream).
+        /// </summary>
         public void begin(object jobXml, object output)
         {
-            events.Load(jobXml, false);
+            Add(events.Load(jobXml, false));
             this.output = output;
+        }
+
+        void Add(Document doc)
+        {
+            renderings.Add(doc.Render("PDF"));
+            events.Add("Information", string.Format("Rendered {0} page(s)", doc.Pages.Count));
         }
 
         /// <summary>Renders a document (a path or a stream) with its properties "k=v;k=v".</summary>
@@ -448,9 +457,8 @@ namespace XFComLib
             foreach (string pair in (properties ?? "").Split(';'))
                 if (pair.StartsWith("id="))
                     id = pair.Substring(3);
-            renderings.Add(doc.Render("PDF"));
+            Add(doc);
             ids.Add(id);
-            events.Add("Information", string.Format("Rendered {0} page(s)", doc.Pages.Count));
         }
 
         public void end()

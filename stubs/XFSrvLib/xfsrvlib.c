@@ -807,7 +807,10 @@ void disposeDAL(dal_job *d)
 HRESULT dalSetProperty(dal_job *d, const uint16_t *name, const uint16_t *value) { return S_OK; }
 HRESULT dalGetLog(dal_job *d, uint16_t **val) { return get_log_xml(&d->log, val); }
 
-/* Takes the job XML (text or a stream) and where the output goes (a path or a stream). */
+/*
+ * Takes the job XML (text or a stream), which it renders first, and where the output goes (a path
+ * or a stream).
+ */
 static HRESULT dal_begin(dal_job *d, buffer *xml, const char *encoding, const uint16_t *path, IStream *stream)
 {
     char *error = NULL;
@@ -815,6 +818,8 @@ static HRESULT dal_begin(dal_job *d, buffer *xml, const char *encoding, const ui
     free(xml->data);
     if (!doc)
         return log_load_failure(&d->log, error);
+    render(doc, 5, &d->renderings);
+    log_rendered(&d->log, doc);
     free_document(doc);
     d->output_path = utf8(path);
     d->output_stream = as_stream(stream);

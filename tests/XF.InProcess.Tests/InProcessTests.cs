@@ -76,20 +76,27 @@ namespace XF.Tests
         }
 
         [Fact]
-        public void AMultipartJobRendersItsDocuments()
+        public void DalJobsRenderTheirJobXmlThenTheirDocuments()
         {
             string url = TempFile("a.fo");
             File.WriteAllText(url, Documents.Fo("A"));
             MemoryStream output = new MemoryStream();
             using (MultipartDALJob job = new MultipartDALJob())
             {
-                job.Begin("<job/>", output);
+                job.Begin("<job>Job</job>", output);
                 job.AddDocumentUrl(url, new Hashtable { { "id", "a" } });
                 job.AddDocument(Documents.Fo("B"), new Hashtable { { "id", "b" } });
                 job.End();
-                Assert.Equal("Document b added to the output", job.Log.events[3].message);
+                Assert.Equal("Document b added to the output", job.Log.events[4].message);
             }
-            Assert.Equal("XF PDF 1 page(s)\nA\nXF PDF 1 page(s)\nB\n", Text(output));
+            Assert.Equal("XF PDF 1 page(s)\nJob\nXF PDF 1 page(s)\nA\nXF PDF 1 page(s)\nB\n", Text(output));
+
+            string file = TempFile("simple.pdf");
+            new SimpleDALJob().Process("<job>Simple</job>", file);
+            MemoryStream streamed = new MemoryStream();
+            new SimpleDALJob().Process("<job>Streamed</job>", streamed);
+            Assert.Equal("XF PDF 1 page(s)\nSimple\n", File.ReadAllText(file));
+            Assert.Equal("XF PDF 1 page(s)\nStreamed\n", Text(streamed));
         }
 
         [Fact]

@@ -30,7 +30,7 @@ namespace XF.Tests
 
             using (MultipartDALJob job = new MultipartDALJob())
             {
-                job.Begin(new MemoryStream(Encoding.UTF8.GetBytes("<job/>")), output);
+                job.Begin(new MemoryStream(Encoding.UTF8.GetBytes("<job>Job</job>")), output);
                 job.AddDocumentUrl(a);
                 job.AddDocumentUrl(a, new Hashtable { { "id", "url" } });
                 job.AddDocument(Documents.Fo("B"));
@@ -39,7 +39,7 @@ namespace XF.Tests
                 job.AddDocument(Encoding.UTF8.GetBytes(Documents.Fo("E")));
                 job.End();
 
-                Assert.Equal("XF PDF 1 page(s)\nA\nXF PDF 1 page(s)\nA\nXF PDF 1 page(s)\nB\nXF PDF 1 page(s)\nC\n"
+                Assert.Equal("XF PDF 1 page(s)\nJob\nXF PDF 1 page(s)\nA\nXF PDF 1 page(s)\nA\nXF PDF 1 page(s)\nB\nXF PDF 1 page(s)\nC\n"
                     + "XF PDF 1 page(s)\nD\nXF PDF 1 page(s)\nE\n", Text(output));
                 string messages = Messages(job.Log);
                 foreach (string id in new[] { "url", "string", "stream" })
@@ -57,13 +57,13 @@ namespace XF.Tests
                 using (MultipartDALJob job = new MultipartDALJob())
                 {
                     if (asStream)
-                        job.Begin(new MemoryStream(Encoding.UTF8.GetBytes("<job/>")), path);
+                        job.Begin(new MemoryStream(Encoding.UTF8.GetBytes("<job>Job</job>")), path);
                     else
-                        job.Begin("<job/>", path);
+                        job.Begin("<job>Job</job>", path);
                     job.AddDocument(Documents.Fo("A"));
                     job.End();
                 }
-                Assert.Equal("XF PDF 1 page(s)\nA\n", File.ReadAllText(path));
+                Assert.Equal("XF PDF 1 page(s)\nJob\nXF PDF 1 page(s)\nA\n", File.ReadAllText(path));
             }
         }
 
@@ -88,9 +88,12 @@ namespace XF.Tests
             string path = Path.Combine(Programs.TempFolder(), "out.pdf");
             SimpleDALJob job = new SimpleDALJob();
             job.SetProperty("copies", 1);
-            job.Process("<job/>", path);
-            Assert.True(File.Exists(path));
-            Assert.True(job.Log.IsEmpty());
+            job.Process("<job>Job</job>", path);
+            Assert.Equal("XF PDF 1 page(s)\nJob\n", File.ReadAllText(path));
+            Assert.Equal("Rendered 1 page(s)", Assert.Single(job.Log.events).message);
+            MemoryStream output = new MemoryStream();
+            job.Process("<job>Streamed</job>", output);
+            Assert.Equal("XF PDF 1 page(s)\nStreamed\n", Text(output));
 
             SimpleDALJob failing = new SimpleDALJob();
             Assert.ThrowsAny<Exception>(() => failing.Process(Documents.Malformed, new MemoryStream()));

@@ -85,12 +85,12 @@ namespace XF.Tests
                 MemoryStream dal = new MemoryStream();
                 using (MultipartDALJob job = new MultipartDALJob())
                 {
-                    job.Begin("<job/>", dal);
+                    job.Begin("<job>Job</job>", dal);
                     job.AddDocument(Documents.Fo("A"), new Hashtable { { "id", "a" } });
                     job.End();
-                    Assert.Equal("Document a added to the output", job.Log.events[1].message);
+                    Assert.Equal("Document a added to the output", job.Log.events[2].message);
                 }
-                Assert.Equal("XF PDF 1 page(s)\nA\n", Encoding.UTF8.GetString(dal.ToArray()));
+                Assert.Equal("XF PDF 1 page(s)\nJob\nXF PDF 1 page(s)\nA\n", Encoding.UTF8.GetString(dal.ToArray()));
             }
         }
 

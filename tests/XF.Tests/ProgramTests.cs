@@ -97,30 +97,31 @@ namespace XF.Tests
         public void RunDalRunsAJobAndWritesItsOutputAndLog()
         {
             string dir = Programs.TempFolder();
-            File.WriteAllText(Path.Combine(dir, "job.xml"), "<job/>");
+            File.WriteAllText(Path.Combine(dir, "job.xml"), "<job>Job</job>");
             File.WriteAllText(Path.Combine(dir, "a.fo"), Documents.Fo("A"));
             File.WriteAllText(Path.Combine(dir, "b.fo"), Documents.Fo("B"));
 
             Programs.Result run = Programs.Run(dir, "RunDAL.exe", "/job:job.xml", "/out:out.pdf", "/log:log.xml", "/add:a.fo,b.fo");
 
             Assert.Contains("Done!", run.Output);
-            Assert.Equal("XF PDF 1 page(s)\nA\nXF PDF 1 page(s)\nB\n", File.ReadAllText(Path.Combine(dir, "out.pdf")));
+            Assert.Equal("XF PDF 1 page(s)\nJob\nXF PDF 1 page(s)\nA\nXF PDF 1 page(s)\nB\n", File.ReadAllText(Path.Combine(dir, "out.pdf")));
             Galvavio.XF.Log log = (Galvavio.XF.Log)new System.Xml.Serialization.XmlSerializer(typeof(Galvavio.XF.Log)).Deserialize(new StringReader(File.ReadAllText(Path.Combine(dir, "log.xml"))));
-            Assert.Equal(4, log.events.Length);
+            Assert.Equal(5, log.events.Length);
         }
 
         [Fact]
         public void RunDalNamesTheOutputAfterTheJobAndNeedsAJob()
         {
             string dir = Programs.TempFolder();
-            File.WriteAllText(Path.Combine(dir, "job.xml"), "<job/>");
+            File.WriteAllText(Path.Combine(dir, "job.xml"), "<job>Job</job>");
             File.WriteAllText(Path.Combine(dir, "a.fo"), Documents.Fo("A"));
 
             Programs.Result silent = Programs.Run(dir, "RunDAL.exe", "/job:job.xml", "/s", "/add:a.fo");
             Assert.Equal("Done!\n", silent.Output);
-            Assert.Equal("XF PDF 1 page(s)\nA\n", File.ReadAllText(Path.Combine(dir, "job.pdf")));
+            Assert.Equal("XF PDF 1 page(s)\nJob\nXF PDF 1 page(s)\nA\n", File.ReadAllText(Path.Combine(dir, "job.pdf")));
 
             Assert.Contains("Warning: Output file parameter is not set!", Programs.Run(dir, "RunDAL.exe", "/job:job.xml").Output);
+            Assert.Equal("XF PDF 1 page(s)\nJob\n", File.ReadAllText(Path.Combine(dir, "job.pdf")));
             Programs.Result noJob = Programs.Run(dir, "RunDAL.exe", "/out:x.pdf");
             Assert.Contains("Error: Input XML DAL job file!", noJob.Output);
             Assert.DoesNotContain("Done!", noJob.Output);
