@@ -82,15 +82,16 @@ namespace RunDAL
                 
             multiPartDALJob.SetProperty("logFormat", (int)LogFormat.PlainText);
             StreamReader file = new StreamReader(inputDalXmlFilePath);
-            // FileMode.Create creates or truncates the output before the job runs, so an existing
-            // file is lost even if the job fails.
-            FileStream outStream = new FileStream(outputFilePath, FileMode.Create);
+            FileStream outStream = null;
             string xmlDALJobDescription = file.ReadToEnd();
 
   
 
             try
             {
+                // FileMode.Create creates or truncates the output before the job runs, so an existing
+                // file is lost even if the job fails.
+                outStream = new FileStream(outputFilePath, FileMode.Create);
                 // Extra documents are added in the order given, between Begin and End.
                 multiPartDALJob.Begin(xmlDALJobDescription, outStream);
                 for (int i = 0; i < documents.Length;i++)
