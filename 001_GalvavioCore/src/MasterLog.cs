@@ -39,6 +39,7 @@ namespace Galvavio.Core {
                 if (logFileName != null && doTrace != null) {
                     logTraces = doTrace == "true";
                 }
+                rk.Close();
             }
 
             if (logTraces) {
@@ -103,7 +104,7 @@ namespace Galvavio.Core {
                 exceptionStackTrace = e.StackTrace;
             }
 
-            text = text.Replace("\n", "\r\n");
+            text = text.Replace("\r\n", "\n").Replace("\n", "\r\n");
             if (exceptionStackTrace != null) {
                 // Line breaks are reduced to "\n", doubled breaks are merged, then each stack line
                 // is indented eight spaces under the message.

@@ -21,7 +21,7 @@ namespace Galvavio.Core {
         #region Fields
         //---------------------------------------
         Stream netStream;
-        int pos;
+        long pos;
         
 		#endregion // Fields
 
@@ -79,15 +79,15 @@ namespace Galvavio.Core {
         public void Seek(long dlibMove, int dwOrigin, IntPtr plibNewPosition) {
             switch (dwOrigin) {
                 case STREAM_SEEK_SET: {
-                        pos = (int)netStream.Seek(dlibMove, SeekOrigin.Begin);
+                        pos = netStream.Seek(dlibMove, SeekOrigin.Begin);
                         break;
                     }
                 case STREAM_SEEK_CUR: {
-                        pos = (int)netStream.Seek(dlibMove, SeekOrigin.Current);
+                        pos = netStream.Seek(dlibMove, SeekOrigin.Current);
                         break;
                     }
                 case STREAM_SEEK_END: {
-                        pos = (int)netStream.Seek(dlibMove, SeekOrigin.End);
+                        pos = netStream.Seek(dlibMove, SeekOrigin.End);
                         break;
                     }
                 default: {
@@ -95,10 +95,10 @@ namespace Galvavio.Core {
                     }
             }
 
-            // The position reported back is the one the managed Seek returned, written as a 32-bit
-            // value.
+            // The position reported back is the one the managed Seek returned, written as the
+            // 64-bit value the caller expects.
             if (plibNewPosition != (IntPtr)0) {
-                Marshal.WriteInt32(plibNewPosition, pos);
+                Marshal.WriteInt64(plibNewPosition, pos);
             }
         }
 

@@ -25,7 +25,7 @@ namespace Galvavio.Core {
 			// Starts with all maxCount slots free, so the first maxCount waits return at once.
 			this.Handle = CreateSemaphore(IntPtr.Zero, maxCount, maxCount, null);
 			
-			if(this.Handle == WaitHandle.InvalidHandle) {
+			if(this.Handle == IntPtr.Zero) {
 				throw new Win32Exception(Marshal.GetLastWin32Error());
 			}
 		}
@@ -38,7 +38,7 @@ namespace Galvavio.Core {
             : base() {
 			this.Handle = Semaphore.CreateSemaphore(IntPtr.Zero, maxCount, maxCount, name);
 			
-			if(this.Handle == WaitHandle.InvalidHandle) {
+			if(this.Handle == IntPtr.Zero) {
 				throw new Win32Exception(Marshal.GetLastWin32Error());
 			}
 		}

@@ -126,15 +126,15 @@ void *CreateSemaphore(void *attributes, int initial, int maximum, const char *na
 {
     void *klass = semaphore_class(), *exc = NULL;
     if (!klass)
-        return (void *)-1;
+        return NULL;
     void *domain = mono_domain_get(), *semaphore = mono_object_new(domain, klass);
     void *args[] = { &initial, &maximum, name ? mono_string_new(domain, name) : NULL };
     mono_runtime_invoke(mono_class_get_method_from_name(klass, ".ctor", name ? 3 : 2), semaphore, args, &exc);
     if (exc)
-        return (void *)-1;
+        return NULL;
     mono_gchandle_new(semaphore, 0);
     void *handle = mono_runtime_invoke(mono_class_get_method_from_name(mono_class_get_parent(klass), "get_Handle", 0), semaphore, NULL, &exc);
-    return exc ? (void *)-1 : *(void **)mono_object_unbox(handle);
+    return exc ? NULL : *(void **)mono_object_unbox(handle);
 }
 
 int ReleaseSemaphore(void *handle, int count, intptr_t *previous)

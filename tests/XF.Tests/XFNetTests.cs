@@ -99,6 +99,22 @@ namespace XF.Tests
         }
 
         [Fact]
+        public void TheStreamBridgeReportsTheWholeSeekPosition()
+        {
+            IntPtr position = System.Runtime.InteropServices.Marshal.AllocHGlobal(8);
+            try
+            {
+                System.Runtime.InteropServices.Marshal.WriteInt64(position, -1);
+                new Galvavio.Core.NETStreamToStream(new MemoryStream(new byte[10])).Seek(3, 0, position);
+                Assert.Equal(3L, System.Runtime.InteropServices.Marshal.ReadInt64(position));
+            }
+            finally
+            {
+                System.Runtime.InteropServices.Marshal.FreeHGlobal(position);
+            }
+        }
+
+        [Fact]
         public void CollectsTheRenderedImagesOfHtmlOutput()
         {
             string dir = Programs.TempFolder();
