@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.IO;
+using System.Text;
 using UCOMIStream = System.Runtime.InteropServices.UCOMIStream;
 
 namespace Galvavio.XF
@@ -20,7 +21,7 @@ namespace Galvavio.XF
 			System.IntPtr lpSource,
 			int dwMessageId,
 			int dwLanguageId,
-			[MarshalAs(UnmanagedType.LPWStr)] string lpBuffer,
+			[MarshalAs(UnmanagedType.LPWStr)] StringBuilder lpBuffer,
 			int nSize,
 			System.IntPtr Arguments);
 		    
@@ -30,10 +31,10 @@ namespace Galvavio.XF
 		{
 			if (hr != 0)
 			{
-				string msg = new string(' ', 1024);
+				StringBuilder buffer = new StringBuilder(1024);
 				int nc = 0;
-				nc = FormatMessageW(FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS, System.IntPtr.Zero, hr, 1024, msg, 1024, System.IntPtr.Zero);
-				msg = msg.Substring(0, nc < 2 ? 0 : nc - 2);
+				nc = FormatMessageW(FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS, System.IntPtr.Zero, hr, 1024, buffer, 1024, System.IntPtr.Zero);
+				string msg = buffer.ToString(0, nc < 2 ? 0 : nc - 2);
 				throw new System.Runtime.InteropServices.COMException(msg, hr);
 			}
 		}

@@ -164,7 +164,7 @@ namespace Galvavio.XF
 			get
 			{
 				Log log = new Log();
-				log.events = events;
+				log.events = events == null ? null : Array.FindAll(events, evt => (filter & evt.severity) == evt.severity);
 				XmlSerializer serializer = new XmlSerializer(typeof(Log));
 				StringWriter stringWriter = new StringWriter();
 				serializer.Serialize(stringWriter, log);

@@ -104,6 +104,7 @@ namespace Galvavio.XF
 				RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Galvavio\\Install\\XF.NET");
 				if (key != null) {
 					string val = (string)key.GetValue("Use Inproc Engine");
+					key.Close();
 					// Only the exact lowercase string "true" turns this on. When the key exists,
 					// the DLL beside this assembly is not checked.
 					if (val != null) inproc = val == "true";
@@ -138,6 +139,7 @@ namespace Galvavio.XF
 				RegistryKey key = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Galvavio\\Install\\XF");
 				if (key != null) {
 					path = (string)key.GetValue("Install Path");
+					key.Close();
 					if (path == null) throw new Exception("XF Shared Libraries support modules are not installed. Please run XFSetup.msi.");
 					// The registry install path is expected to end with a separator, because
 					// "bin\" is appended directly.

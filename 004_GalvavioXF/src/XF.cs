@@ -95,27 +95,31 @@ namespace Galvavio.XF
 						catch (Exception ex) {
 							// On a failed COM creation, the service state is checked. If the
 							// service is not running, the error is rethrown with the original
-							// message attached.
+							// message attached; otherwise the original error is rethrown.
 							System.ServiceProcess.ServiceController service = new System.ServiceProcess.ServiceController("XF Rendering Services");
 							using(service)
 								if (service.Status != System.ServiceProcess.ServiceControllerStatus.Running)
 									throw new Exception("XF Windows service is not running. The original error was: " + ex.Message);
+							throw;
 						}
 					}
 				}
 				catch (Exception e) {
 					scope.log(e);
+					// No engine was made, so the slot taken above is given back.
+					if (sem != null)
+						sem.ReleaseSemaphore();
 					throw e;
 				}
 			}
 		}
 
 		/// <summary>
-		/// Gives back the semaphore slot first, then frees only the engine that belongs to the
-		/// current mode.
+		/// Gives back the semaphore slot first, while an engine is still held, then frees only the
+		/// engine that belongs to the current mode.
 		/// </summary>
 		public void Dispose() {
-			if (sem != null)
+			if (sem != null && (outprocEngine != null || inprocEngine != IntPtr.Zero))
 				sem.ReleaseSemaphore();
 			using (Galvavio.Core.TraceScope scope = new Galvavio.Core.TraceScope ("XFCore.~XFCore")) {
 				try {
@@ -701,10 +705,11 @@ namespace Galvavio.XF
 		}
 
 		/// <summary>
-		/// The finalizer closes a context that was never disposed.
+		/// The finalizer closes a context that was never disposed. A failure there is dropped, since
+		/// an exception on the finalizer thread would end the process.
 		/// </summary>
 		~XFMergeContext() {
-			close();
+			try { close(); } catch (Exception) {}
 		}
 
 		/// <summary>

@@ -342,9 +342,10 @@ namespace Galvavio.XF {
 
 		/// <summary>
 		/// The engine is kept in t_renderer so print, fax, export and page queries can reuse the
-		/// loaded document. An engine from an earlier load is replaced here without being disposed.
+		/// loaded document. An engine from an earlier load is disposed before it is replaced.
 		/// </summary>
 		public void loadUrl(string url) {
+			dispose();
 			t_renderer = instantiateEngine();
 
 			try {
@@ -356,6 +357,7 @@ namespace Galvavio.XF {
 		}
 
 		public void load(string xml) {
+			dispose();
 			t_renderer = instantiateEngine();
 
 			try {
@@ -367,6 +369,7 @@ namespace Galvavio.XF {
 		}
 
 		public void load(Stream inputStream) {
+			dispose();
 			t_renderer = instantiateEngine();
 
 			try {
@@ -488,7 +491,7 @@ namespace Galvavio.XF {
 			// Null settings are skipped so the engine keeps its own defaults; the timeout is
 			// always sent, including 0.
 			if (baseUrlVal != null) renderer.baseUrl = baseUrlVal;
-			if (encodingVal != null) renderer.encoding = encodingVal.EncodingName;
+			if (encodingVal != null) renderer.encoding = encodingVal.WebName;
 			if (renderedImagesBaseUrlVal != null) renderer.renderedImagesBaseUrl = renderedImagesBaseUrlVal;
 			if (renderedImagesFolderVal != null) renderer.renderedImagesFolder = renderedImagesFolderVal;
 			renderer.timeout = timeoutVal;
@@ -524,7 +527,7 @@ namespace Galvavio.XF {
 				
 				try {
                     COMUtil.transfer(instream, outStream);
-					renderedImagesStreamsVal.Add(renderer.getRenderedImageName(i), outStream);
+					renderedImagesStreamsVal[renderer.getRenderedImageName(i)] = outStream;
 				} finally {
 					// Releases the COM stream at once, even when the copy fails, instead of
 					// waiting for finalization.

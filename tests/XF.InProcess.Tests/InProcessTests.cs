@@ -149,6 +149,13 @@ namespace XF.Tests
                 renderer.exportTo(file);
                 Assert.Equal("XF PDF 2 page(s)\nOne\nTwo\n", File.ReadAllText(file));
             }
+
+            // The finalizer of a context whose output can't be written throws nothing, which would
+            // end the process.
+            xfnet::Galvavio.XF.XFMergeContext abandoned = new xfnet::Galvavio.XF.XFMergeContext();
+            abandoned.setOutput(Path.Combine(Dir, "missing", "merged.pdf"));
+            Assert.Null(Record.Exception(() => typeof(xfnet::Galvavio.XF.XFMergeContext).GetMethod("Finalize", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(abandoned, null)));
+            GC.SuppressFinalize(abandoned);
         }
     }
 }

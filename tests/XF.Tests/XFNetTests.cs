@@ -37,6 +37,7 @@ namespace XF.Tests
             Assert.Equal("XF TEXT 1 page(s)\nUrl\n", File.ReadAllText(Path.Combine(dir, "3.txt")));
             Assert.Equal("XF TEXT 1 page(s)\nUrl\n", Text(urlStreamed));
             Assert.Equal("Information: Rendered 1 page(s) \r\n", renderer.log.ToString());
+            Assert.DoesNotContain("Rendered", renderer.log.Filter(Severity.Error).xml);
             Assert.Equal("text/plain", renderer.outputMimeType);
 
             Assert.ThrowsAny<Exception>(() => renderer.render(Documents.Malformed, new MemoryStream()));
@@ -124,6 +125,7 @@ namespace XF.Tests
 
             XFRenderer renderer = new XFRenderer { outputFormat = XFRenderer.OutputFormat.HTML };
             renderer.renderUrl(url, new MemoryStream());
+            renderer.renderUrl(url, new MemoryStream());
             Assert.Equal(new byte[] { 137, 80, 78, 71 }, ((MemoryStream)renderer.renderedImagesStreams["pic.png"]).ToArray());
 
             string folder = Directory.CreateDirectory(Path.Combine(dir, "images")).FullName;
@@ -192,7 +194,9 @@ namespace XF.Tests
             {
                 xfnet::Galvavio.XF.Jobs.Logger logger = new xfnet::Galvavio.XF.Jobs.Logger();
                 logger.Log(xfnet::Galvavio.XF.Jobs.LogSeverity.Information, "started {0}", "job");
-                logger.Log(xfnet::Galvavio.XF.Jobs.LogSeverity.Warning, "slow");
+                // Another logger holds the file open at the same time.
+                using (new FileStream(log, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+                    logger.Log(xfnet::Galvavio.XF.Jobs.LogSeverity.Warning, "slow");
                 logger.Log(new Exception("failed"));
             }
             string[] lines = Encoding.Unicode.GetString(File.ReadAllBytes(log)).Split(new[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries);

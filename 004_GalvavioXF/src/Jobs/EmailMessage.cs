@@ -106,7 +106,7 @@ namespace Galvavio.XF.Jobs
 			}
 
 			MailMessage message = new MailMessage();
-			string temporaryFile = System.IO.Path.GetTempPath() + System.IO.Path.PathSeparator + Guid.NewGuid().ToString()+attachmentExt;
+			string temporaryFile = System.IO.Path.Combine(System.IO.Path.GetTempPath(), Guid.NewGuid().ToString()+attachmentExt);
 			FileStream wf=new FileStream(temporaryFile, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None);
 			
 			try

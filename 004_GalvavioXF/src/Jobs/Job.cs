@@ -92,10 +92,11 @@ namespace Galvavio.XF.Jobs
 		public void Dispatch()
 		{
 			this.Validate();
-			MessageQueue mq = new MessageQueue(Settings.GetNormalQueueName());
-			Message message = new Message(this, new BinaryMessageFormatter());
-			message.Label = this.Description;
-			mq.Send(message);
+			using (MessageQueue mq = new MessageQueue(Settings.GetNormalQueueName()))
+			using (Message message = new Message(this, new BinaryMessageFormatter())) {
+				message.Label = this.Description;
+				mq.Send(message);
+			}
 		}
     }
 }

@@ -23,7 +23,7 @@ namespace Galvavio.XF.Jobs
 				FileStream f = new FileStream(logFileName,
 					FileMode.Append,
 					FileAccess.Write,
-					FileShare.None,
+					FileShare.ReadWrite,
 					512,
 					false);
 				try 

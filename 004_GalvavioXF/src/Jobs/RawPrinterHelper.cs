@@ -17,7 +17,7 @@ namespace Galvavio.XF.Jobs
 		}
 
 		[DllImport("winspool.drv", EntryPoint="OpenPrinterA", SetLastError=true, CharSet=CharSet.Ansi, ExactSpelling=true, CallingConvention=CallingConvention.StdCall)]
-			public static extern bool OpenPrinter([MarshalAs(UnmanagedType.LPStr)] string szPrinter, out IntPtr hPrinter, long pd); 
+			public static extern bool OpenPrinter([MarshalAs(UnmanagedType.LPStr)] string szPrinter, out IntPtr hPrinter, IntPtr pd); 
 
 		[DllImport("winspool.drv", EntryPoint="ClosePrinter", SetLastError=true, ExactSpelling=true, CallingConvention=CallingConvention.StdCall)]
 			public static extern bool ClosePrinter(IntPtr hPrinter); 
@@ -53,7 +53,7 @@ namespace Galvavio.XF.Jobs
 			di.pDataType = "RAW";
 			di.pOutputFile = null;
 
-			if (OpenPrinter(szPrinterName, out hPrinter, 0))
+			if (OpenPrinter(szPrinterName, out hPrinter, IntPtr.Zero))
 			{
 				if (StartDocPrinter(hPrinter, 1, di))
 				{
@@ -76,8 +76,8 @@ namespace Galvavio.XF.Jobs
 		
 		public static void SendFileToPrinter(string szPrinterName, string documentName, string szFileName)
 		{
-			FileStream fs = new FileStream(szFileName, FileMode.Open);
-			SendStreamToPrinter(szPrinterName, documentName, fs);
+			using (FileStream fs = new FileStream(szFileName, FileMode.Open))
+				SendStreamToPrinter(szPrinterName, documentName, fs);
 		}
 
 		public static void SendStreamToPrinter(string szPrinterName, string documentName, Stream fs)
