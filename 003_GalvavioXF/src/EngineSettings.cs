@@ -45,6 +45,7 @@ namespace Galvavio.XF
         string val = (string)rk.GetValue("Use Remote Servers");
         if (val != null)
           loadBalancing = (val == "true");
+        rk.Close();
       }
 
       return loadBalancing;

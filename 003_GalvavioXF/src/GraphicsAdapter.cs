@@ -95,6 +95,11 @@ namespace Galvavio.XF
             crtM = new Matrix();
         }
 
+        ~GraphicsAdapter()
+        {
+            XFSrvLibImports.disposeEngine(enginePtr);
+        }
+
         private Matrix crtM;
         private Matrix startM;
         private Graphics gc;
@@ -145,16 +150,18 @@ namespace Galvavio.XF
         private void DrawLine(float x0, float y0, float x1, float y1)
         {
             GraphicsContainer container = gc.BeginContainer();
-            Pen stroke = new Pen(state.strokeColor, state.strokeWidth);
-            gc.DrawLine(stroke, x0, y0, x1, y1);
+            using (Pen stroke = new Pen(state.strokeColor, state.strokeWidth))
+                gc.DrawLine(stroke, x0, y0, x1, y1);
             gc.EndContainer(container);
         }
         private void DrawRectangle(float x, float y, float width, float height, float rx, float ry)
         {
-            Pen stroke = new Pen(state.strokeColor, state.strokeWidth);
-            Brush fill = new SolidBrush(state.fillColor);
-            gc.FillRectangle(fill, x, y, width, height);
-            gc.DrawRectangle(stroke, x, y, width, height);
+            using (Pen stroke = new Pen(state.strokeColor, state.strokeWidth))
+            using (Brush fill = new SolidBrush(state.fillColor))
+            {
+                gc.FillRectangle(fill, x, y, width, height);
+                gc.DrawRectangle(stroke, x, y, width, height);
+            }
         }
         private void DrawText([MarshalAs(UnmanagedType.LPTStr)] string text,
                 int length,
@@ -165,20 +172,20 @@ namespace Galvavio.XF
                 int isBold,
                 int isItalic)
         {
-            Brush fill = new SolidBrush(state.fillColor);
             FontStyle fontStyle = FontStyle.Regular;
             FontStyle styleBold = isBold == 1 ? FontStyle.Bold : FontStyle.Regular;
             FontStyle styleItalic = isItalic == 1 ? FontStyle.Italic : FontStyle.Regular;
             fontStyle |= styleBold | styleItalic;
-            Font font = new Font(fontFamily, emSize, fontStyle, GraphicsUnit.Pixel);
-            gc.DrawString(text.Substring(0, length), font, fill, x, y, StringFormat.GenericTypographic);
+            using (Brush fill = new SolidBrush(state.fillColor))
+            using (Font font = new Font(fontFamily, emSize, fontStyle, GraphicsUnit.Pixel))
+                gc.DrawString(text.Substring(0, length), font, fill, x, y, StringFormat.GenericTypographic);
         }
 
         private System.IO.Stream imgStream = new System.IO.MemoryStream();
         private void DrawImage(float x, float y, float width, float height, int frame)
         {
-            Bitmap img = new Bitmap(imgStream);
-            gc.DrawImage(img, x, y, width, height);
+            using (Bitmap img = new Bitmap(imgStream))
+                gc.DrawImage(img, x, y, width, height);
         }
 
         private PointF[] polyPointArray;
@@ -193,15 +200,17 @@ namespace Galvavio.XF
         }
         private void PolygonDraw()
         {
-            Pen stroke = new Pen(state.strokeColor, state.strokeWidth);
-            Brush fill = new SolidBrush(state.fillColor);
-            gc.FillPolygon(fill, polyPointArray);
-            gc.DrawPolygon(stroke, polyPointArray);
+            using (Pen stroke = new Pen(state.strokeColor, state.strokeWidth))
+            using (Brush fill = new SolidBrush(state.fillColor))
+            {
+                gc.FillPolygon(fill, polyPointArray);
+                gc.DrawPolygon(stroke, polyPointArray);
+            }
         }
         private void PolylineDraw()
         {
-            Pen stroke = new Pen(state.strokeColor, state.strokeWidth);
-            gc.DrawLines(stroke, polyPointArray);
+            using (Pen stroke = new Pen(state.strokeColor, state.strokeWidth))
+                gc.DrawLines(stroke, polyPointArray);
         }
 
         private GraphicsPath crtPath = new GraphicsPath();
@@ -213,7 +222,7 @@ namespace Galvavio.XF
         }
         private void PathAddClosePath()
         {
-            crtPath.CloseAllFigures();
+            crtPath.CloseFigure();
         }
         private void PathAddMoveTo(float x, float y)
         {
@@ -232,10 +241,12 @@ namespace Galvavio.XF
         }
         private void PathDraw()
         {
-            Pen stroke = new Pen(state.strokeColor, state.strokeWidth);
-            Brush fill = new SolidBrush(state.fillColor);
-            gc.FillPath(fill, crtPath);
-            gc.DrawPath(stroke, crtPath);
+            using (Pen stroke = new Pen(state.strokeColor, state.strokeWidth))
+            using (Brush fill = new SolidBrush(state.fillColor))
+            {
+                gc.FillPath(fill, crtPath);
+                gc.DrawPath(stroke, crtPath);
+            }
         }
 
         //*********************   Callbacks  *********************

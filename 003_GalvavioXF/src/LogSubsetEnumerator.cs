@@ -68,9 +68,9 @@ namespace Galvavio.XF
     {
       get
       {
-        // return an XML representation of the entire log
+        // return an XML representation of the events that pass the filter
         Log log = new Log();
-        log.events = events;
+        log.events = events == null ? null : Array.FindAll(events, evt => (filter & evt.severity) == evt.severity);
         XmlSerializer serializer = new XmlSerializer(typeof(Log));
         StringWriter writer = new StringWriter();
         serializer.Serialize(writer, log);

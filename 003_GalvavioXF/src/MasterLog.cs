@@ -36,6 +36,7 @@ namespace Galvavio.XF {
 				// Case-sensitive match. Without a file name, tracing stays off whatever the flag
 				// says.
 				if(logFileName != null && logTraceDiagGotValue != null) logTraces = logTraceDiagGotValue == "true";
+				key.Close();
 			}
 			if(logTraces) {
 				StringBuilder buffer=new StringBuilder(1024);

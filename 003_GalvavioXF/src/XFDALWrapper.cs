@@ -10,10 +10,9 @@ namespace Galvavio.XF {
 	/// </summary>
 	internal class XFDALWrapper : IDisposable {
 		/// <summary>
-		/// Read on every access, so each call follows the current setting, not the one in force at
-		/// construction.
+		/// Read once, at construction, so every call goes to the engine that was created.
 		/// </summary>
-		static bool useInproc { get { return EngineSettings.GetLoadEngineInProc(); } }
+		readonly bool useInproc = EngineSettings.GetLoadEngineInProc();
 
 		/// <summary>
 		/// Only an HRESULT of 0 counts as success. On failure the library's last-error text is
@@ -291,6 +290,7 @@ namespace Galvavio.XF.DAL {
       using(MultipartDALJob multipartDALJob = new MultipartDALJob()) {
         multipartDALJob.properties = properties;
         multipartDALJob.Begin(xml, outputFileName);
+        multipartDALJob.End();
         logValue = multipartDALJob.Log;
       }
     }

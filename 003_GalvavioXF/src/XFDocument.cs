@@ -369,11 +369,11 @@ namespace Galvavio.XF
         }
 
         /// <summary>
-        /// Each load replaces the wrapper without disposing the previous one; that is left to its
-        /// own finalization.
+        /// Each load disposes the previous wrapper before it replaces it.
         /// </summary>
         public void LoadUrl(string url)
         {
+            releaseResources();
             // A null location is passed when no remote server property was set.
             wrapper = new XFWrapper (getComObjectLocation());
 
@@ -392,6 +392,7 @@ namespace Galvavio.XF
 
         public void Load(string xml)
         {
+            releaseResources();
             wrapper = new XFWrapper (getComObjectLocation());
 
             try
@@ -407,6 +408,7 @@ namespace Galvavio.XF
 
         public void Load(System.IO.Stream inputStream)
         {
+            releaseResources();
             wrapper = new XFWrapper (getComObjectLocation());
 
             try
@@ -434,7 +436,7 @@ namespace Galvavio.XF
                 engine.baseUrl = baseUrl;
 
             if (encodingOverride != null)
-                engine.encoding = encodingOverride.EncodingName;
+                engine.encoding = encodingOverride.WebName;
 
             // The timeout is always sent, including the default of zero.
             engine.timeout = timeoutVal;

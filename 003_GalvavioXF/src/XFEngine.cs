@@ -566,7 +566,7 @@ namespace Galvavio.XF
       if (this.baseUrl != null)
         engine.baseUrl = this.baseUrl;
       if (this.encodingOverride != null)
-        engine.encoding = this.encodingOverride.EncodingName;
+        engine.encoding = this.encodingOverride.WebName;
       engine.timeout = timeoutVal;
 
       ICollection keys = properties.Keys;

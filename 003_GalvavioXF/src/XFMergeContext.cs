@@ -191,6 +191,13 @@ namespace Galvavio.XF
           else
             outprocCtx.setProperty(key, val);
         }
+        else if (val is bool)
+        {
+          if (useInproc)
+            CheckCall(XFSrvLibImports.setMergeContextStringProperty(inprocCtx, key, (bool)val ? "true" : "false"));
+          else
+            outprocCtx.setProperty(key, val);
+        }
       }    
     }
 

@@ -9,22 +9,16 @@ namespace Galvavio.XF
 {
     /// <summary>
     /// Wraps one rendering engine, either loaded into this process through native calls or reached
-    /// through the COM renderer object. Every member picks the path from useInproc, so the mode
-    /// must not change between construction and Dispose.
+    /// through the COM renderer object. Every member picks the path from useInproc, which is read
+    /// once, at construction.
     /// </summary>
     internal class XFWrapper : IDisposable
     {
         /// <summary>
-        /// Read from settings on every access, not cached; a change to the setting while an
-        /// instance is alive would send calls to a handle that was never created.
+        /// Read from settings once, when the instance is created, so a later change to the setting
+        /// does not send calls to a handle that was never created.
         /// </summary>
-        static bool useInproc
-        {
-            get
-            {
-                return EngineSettings.GetLoadEngineInProc();
-            }
-        }
+        readonly bool useInproc = EngineSettings.GetLoadEngineInProc();
 
         
 

@@ -165,6 +165,8 @@ namespace XF.Tests
             Assert.True(new Log().IsEmpty());
             Assert.Contains("severity=\"Warning\" message=\"warn\"", log.xml);
             Assert.Contains("xmlns=\"http://www.galvavio.com/xlog\"", log.xml);
+            Assert.Contains("message=\"err\"", problems.xml);
+            Assert.DoesNotContain("message=\"info\"", problems.xml);
         }
     }
 }

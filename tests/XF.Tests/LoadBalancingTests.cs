@@ -83,14 +83,21 @@ namespace XF.Tests
                 Assert.Equal("Rendered 1 page(s)", engine.Log.events[0].message);
 
                 MemoryStream dal = new MemoryStream();
+                string held = Path.Combine(Folder("Held"), "doc.fo");
+                using (new FileStream(held, FileMode.Open, FileAccess.Read, FileShare.Read))
                 using (MultipartDALJob job = new MultipartDALJob())
                 {
                     job.Begin("<job>Job</job>", dal);
                     job.AddDocument(Documents.Fo("A"), new Hashtable { { "id", "a" } });
+                    job.AddDocumentUrl(held, new Hashtable { { "id", "held" } });
                     job.End();
-                    Assert.Equal("Document a added to the output", job.Log.events[2].message);
+                    Assert.Equal("Document a added to the output", job.Log.events[3].message);
                 }
-                Assert.Equal("XF PDF 1 page(s)\nJob\nXF PDF 1 page(s)\nA\n", Encoding.UTF8.GetString(dal.ToArray()));
+                Assert.Equal("XF PDF 1 page(s)\nJob\nXF PDF 1 page(s)\nA\nXF PDF 1 page(s)\nHeld\n", Encoding.UTF8.GetString(dal.ToArray()));
+
+                SimpleDALJob simple = new SimpleDALJob();
+                simple.Process("<job>Simple</job>", Path.Combine(Programs.TempFolder(), "simple.pdf"));
+                Assert.Equal("Rendered 1 page(s)", simple.Log.events[0].message);
             }
         }
 

@@ -107,6 +107,11 @@ namespace XF.Tests
             Assert.Equal("XF PDF 1 page(s)\nJob\nXF PDF 1 page(s)\nA\nXF PDF 1 page(s)\nB\n", File.ReadAllText(Path.Combine(dir, "out.pdf")));
             Galvavio.XF.Log log = (Galvavio.XF.Log)new System.Xml.Serialization.XmlSerializer(typeof(Galvavio.XF.Log)).Deserialize(new StringReader(File.ReadAllText(Path.Combine(dir, "log.xml"))));
             Assert.Equal(5, log.events.Length);
+
+            // A document that fails leaves the job unended; the process still ends cleanly.
+            Programs.Result failed = Programs.Run(dir, "RunDAL.exe", "/job:job.xml", "/out:out.pdf", "/add:missing.fo");
+            Assert.Contains("Could not find file", failed.Output);
+            Assert.DoesNotContain("Unhandled", failed.Error);
         }
 
         [Fact]

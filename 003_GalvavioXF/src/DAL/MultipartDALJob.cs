@@ -35,7 +35,15 @@ namespace Galvavio.XF.DAL
 
         ~MultipartDALJob()
         {
-            releaseResources();
+            // An exception on the finalizer thread would end the process; the job's streams may
+            // already be finalized here.
+            try
+            {
+                releaseResources();
+            }
+            catch (Exception)
+            {
+            }
         }
 
         public void Dispose()
@@ -237,7 +245,7 @@ namespace Galvavio.XF.DAL
                 if (loadBalancingData == null)
                     throw new DALException("Galvavio.XF.DAL.MultipartDALJob.begin() was not called.");
 
-                Stream st = new FileStream(filePath, FileMode.Open);
+                Stream st = new FileStream(filePath, FileMode.Open, FileAccess.Read);
                 loadBalancingData.inputDocuments.Add(st);
                 loadBalancingData.inputDocumentsProperties.Add(properties);
                 loadBalancingData.streamsToClose.Add(st);

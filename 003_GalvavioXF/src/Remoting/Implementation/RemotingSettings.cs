@@ -118,13 +118,12 @@ namespace Galvavio.XF.Remoting.Implementation
 				{
 					if(regKey!=null)
 					{
-						// Parsed as Int16, so values above 32767 or non-numeric text throw and
-						// fall back to DEFAULT_TIME_LIMIT.
+						// Non-numeric text throws and falls back to DEFAULT_TIME_LIMIT.
 						string data=(string)regKey.GetValue("Time Limit");
 						if(data==null)
 							return DEFAULT_TIME_LIMIT;
 						else
-							return Convert.ToInt16(data);
+							return Convert.ToInt32(data);
 					}
 					else
 						return DEFAULT_TIME_LIMIT;

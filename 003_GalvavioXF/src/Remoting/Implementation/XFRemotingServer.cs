@@ -56,6 +56,7 @@ namespace Galvavio.XF.Remoting.Implementation
                 if (xfRegKeyLM != null)
                 {
                     string[] s = xfRegKeyLM.GetValueNames();
+                    xfRegKeyLM.Close();
                     if (s != null)
                     {
                         return s;
@@ -84,6 +85,7 @@ namespace Galvavio.XF.Remoting.Implementation
                 if (xfRegKeyLM != null)
                 {
                     string[] s = xfRegKeyLM.GetValueNames();
+                    xfRegKeyLM.Close();
                     if (s != null)
                     {
                         return s;

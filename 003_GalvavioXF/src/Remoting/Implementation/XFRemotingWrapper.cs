@@ -151,7 +151,8 @@ namespace Galvavio.XF.Remoting.Implementation {
 					else {
 						input = new byte[inputStream.Length];
 						inputStream.Seek(0, SeekOrigin.Begin);
-						inputStream.Read(input, 0, (int) inputStream.Length);
+						for (int read = 0, count = 1; read < input.Length && count > 0; read += count)
+							count = inputStream.Read(input, read, input.Length - read);
 					}
 					AuxiliaryServerResults auxiliaryResults;
 					byte[] data = remoting.RemoteRender(input, remotingProperties, out auxiliaryResults);
@@ -186,7 +187,8 @@ namespace Galvavio.XF.Remoting.Implementation {
 					else {
 						input = new byte[inputStream.Length];
 						inputStream.Seek(0, SeekOrigin.Begin);
-						inputStream.Read(input, 0, (int) inputStream.Length);
+						for (int read = 0, count = 1; read < input.Length && count > 0; read += count)
+							count = inputStream.Read(input, read, input.Length - read);
 					}
 					AuxiliaryServerResults auxiliaryResults;
 					data = remoting.RemoteRender(input, remotingProperties, out auxiliaryResults);
@@ -325,7 +327,8 @@ namespace Galvavio.XF.Remoting.Implementation {
 				return ((MemoryStream) stm).ToArray();
 			byte[] res = new byte[stm.Length];
 			stm.Seek(0, SeekOrigin.Begin);
-			stm.Read(res, 0, res.Length);
+			for (int read = 0, count = 1; read < res.Length && count > 0; read += count)
+				count = stm.Read(res, read, res.Length - read);
 			return res;
 		}
 	}
