@@ -172,11 +172,13 @@ public class XFDocument : IDisposable
     {
         // The string is encoded as UTF-8 bytes, so its content must suit that encoding.
         inStm = new MemoryStream(Encoding.UTF8.GetBytes(xml));
+        closeInStmOnDispose = false;
     }
 
     public void Load(Stream inputStream)
     {
         inStm = inputStream;
+        closeInStmOnDispose = false;
     }
 
     private void render(Stream inputStm, Stream outputStm)

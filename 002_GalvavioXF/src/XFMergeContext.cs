@@ -110,8 +110,14 @@ public class XFMergeContext : IDisposable
 
     public void Dispose()
     {
-        close();
-        GC.SuppressFinalize(this);
+        try
+        {
+            close();
+        }
+        finally
+        {
+            GC.SuppressFinalize(this);
+        }
     }
 
     /// <summary>
@@ -152,9 +158,11 @@ public class XFMergeContext : IDisposable
             renderingParameters.OutputFormat = XFEngine.convertOutputFormat(this._outputFormat);
             renderingParameters.BaseUrl = lastBaseUrl;
             renderingParameters.MergeContextID = mergeCtxId;
-            // Only this call sets the flag, which tells the engine to complete the merged output.
+            // Only this call sets the flag, which tells the engine to complete the merged output
+            // into the output stream.
             renderingParameters.IsLastDocumentInMergeContext = true;
-            engine.Render(lastStream, null, renderingParameters);
+            engine.Render(lastStream, outputStream, renderingParameters);
+            lastStream = null;
         }
     }
 }

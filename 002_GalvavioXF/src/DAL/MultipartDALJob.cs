@@ -74,8 +74,15 @@ namespace Galvavio.XF.DAL
 		~MultipartDALJob ()
 		{
 			// The finalizer calls the same path as Dispose, so a job that was begun but never
-			// ended is still rendered or ended from the finalizer thread.
-			releaseResources();
+			// ended is still rendered or ended from the finalizer thread. Its streams may already
+			// be finalized, and an exception here would end the process, so it is dropped.
+			try
+			{
+				releaseResources();
+			}
+			catch (Exception)
+			{
+			}
 		}
 
 		/// <summary> Dispose.
@@ -344,7 +351,7 @@ namespace Galvavio.XF.DAL
 				}
 
 				// open the file to be able to send it to the other server
-				Stream inputStream = new FileStream(filePath, System.IO.FileMode.Open);
+				Stream inputStream = new FileStream(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
 				loadBalancingData.inputDocuments.Add(inputStream);
 				loadBalancingData.inputDocumentsProperties.Add(properties);
 				loadBalancingData.streamsToClose.Add(inputStream);

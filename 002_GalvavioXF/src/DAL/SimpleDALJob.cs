@@ -58,8 +58,7 @@ namespace Galvavio.XF.DAL
 
 
 		/// <summary>
-		/// This overload calls Begin without End; the rendering happens when the using block
-		/// disposes the job, and the log is read before that happens.
+		/// This overload calls Begin, then End, and reads the log once the job has rendered.
 		/// </summary>
 		public void Process(string xml, string outputFileName)
 		{
@@ -69,6 +68,7 @@ namespace Galvavio.XF.DAL
 				// calls on this object also change the job's dictionary.
 				job.properties = properties;
 				job.Begin(xml, outputFileName);
+				job.End();
 				logValue = job.Log;
 			}
 		}

@@ -75,7 +75,7 @@ namespace Galvavio.XF.Remoting.Implementation
                 if (clientKey != null)
                 {
                     string val = (string)clientKey.GetValue("Time Limit");
-                    return val == null ? 0 : Convert.ToInt16(val);
+                    return val == null ? 0 : Convert.ToInt32(val);
                 }
                 else // default value
                     return 0;

@@ -43,7 +43,7 @@ namespace Galvavio.XF.Remoting.Implementation
                 results = new AuxiliaryServerResults();
                 results.logXml = getLogString(remoteEngine);
 
-                return outpdf.GetBuffer();
+                return outpdf.ToArray();
             }
         }
 
@@ -63,7 +63,7 @@ namespace Galvavio.XF.Remoting.Implementation
                 results = new AuxiliaryServerResults();
                 results.logXml = getLogString(remoteEngine);
 
-                return outpdf.GetBuffer();
+                return outpdf.ToArray();
             }    
         }
 
@@ -142,7 +142,7 @@ namespace Galvavio.XF.Remoting.Implementation
                 XmlSerializer xs = new XmlSerializer(typeof(Log));
                 MemoryStream ms = new MemoryStream();
                 xs.Serialize(ms, remoteEngine.Log);
-                byte[] res = ms.GetBuffer();
+                byte[] res = ms.ToArray();
                 return UTF8ByteArrayToString(res);
             }
 
@@ -208,6 +208,7 @@ namespace Galvavio.XF.Remoting.Implementation
             if (serverKey != null)
             {
                 result = serverKey.GetValueNames();
+                serverKey.Close();
                 if (result != null)
                     return result;
                 else
@@ -224,6 +225,7 @@ namespace Galvavio.XF.Remoting.Implementation
             if (serverKey != null)
             {
                 result = serverKey.GetValueNames();
+                serverKey.Close();
                 if (result != null)
                     return result;
                 else

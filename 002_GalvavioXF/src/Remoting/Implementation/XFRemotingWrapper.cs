@@ -216,9 +216,10 @@ namespace Galvavio.XF.Remoting.Implementation
 						{
 							inputBytes = new byte[inputStream.Length];
 							inputStream.Seek(0, System.IO.SeekOrigin.Begin);
-							// One Read call is assumed to fill the buffer. The cast to int limits
-							// this path to inputs under 2 GB.
-							inputStream.Read(inputBytes, 0, (int)inputStream.Length);
+							// Read until the buffer is full. The buffer limits this path to
+							// inputs under 2 GB.
+							for (int read = 0, count = 1; read < inputBytes.Length && count > 0; read += count)
+								count = inputStream.Read(inputBytes, read, inputBytes.Length - read);
 						}
 
 						// execute the xml on the server		
@@ -273,7 +274,8 @@ namespace Galvavio.XF.Remoting.Implementation
 						{
 							inputBytes = new byte[inputStream.Length];
 							inputStream.Seek(0, System.IO.SeekOrigin.Begin);
-							inputStream.Read(inputBytes, 0, (int)inputStream.Length);
+							for (int read = 0, count = 1; read < inputBytes.Length && count > 0; read += count)
+								count = inputStream.Read(inputBytes, read, inputBytes.Length - read);
 						}
 
 						// execute the xml on the server		
@@ -307,7 +309,7 @@ namespace Galvavio.XF.Remoting.Implementation
 			if (isLocal)
 			{
 				engine.useLoadBalancing = false;
-				engine.Render(url, outputFileName);
+				engine.RenderUrl(url, outputFileName);
 			}
 			else
 			{
@@ -487,7 +489,7 @@ namespace Galvavio.XF.Remoting.Implementation
 		}
 
 		/// <summary>
-		/// A MemoryStream is copied whole; any other stream is rewound and read with one call, the
+		/// A MemoryStream is copied whole; any other stream is rewound and read to its end, the
 		/// same as in the Convert overloads.
 		/// </summary>
 		private static byte[] getStreamBytes (Stream stm)
@@ -501,7 +503,8 @@ namespace Galvavio.XF.Remoting.Implementation
 			{
 				byte[] result = new byte[stm.Length];
 				stm.Seek(0, System.IO.SeekOrigin.Begin);
-				stm.Read(result, 0, result.Length);
+				for (int read = 0, count = 1; read < result.Length && count > 0; read += count)
+					count = stm.Read(result, read, result.Length - read);
 				return result;
 			}
 		}
