@@ -89,6 +89,10 @@ namespace Galvavio.XF
                         }
                         catch (Exception e)
                         {
+                            // A renderer made before the failure is released, since no Dispose
+                            // follows a failed constructor.
+                            if (outprocEngine != null)
+                                Marshal.ReleaseComObject(outprocEngine);
                             // The status check only changes the message; both branches throw and
                             // keep the first error's text.
                             ServiceController svc = new ServiceController("XF Rendering Services");
