@@ -26,7 +26,7 @@ namespace Galvavio.Core {
         internal static bool logTraces = false;
         static string logFileName = null;
         static string exeName = null;
-        static Mutex logFileAccessMutext = null;
+        static Mutex logFileAccessMutex = null;
         static byte[] crlf = System.Text.Encoding.ASCII.GetBytes("\r\n");
 
         static MasterLog() {
@@ -52,7 +52,7 @@ namespace Galvavio.Core {
                 try {
                     // The named mutex serializes appends from every process sharing the log file.
                     // If creation fails it stays null and Trace writes nothing.
-                    logFileAccessMutext = new Mutex(false, "Galvavio MasterLog Master Log Mutex");
+                    logFileAccessMutex = new Mutex(false, "Galvavio MasterLog Master Log Mutex");
                 } catch (Exception) {
                     ;
                 }
@@ -75,7 +75,7 @@ namespace Galvavio.Core {
 
         internal static void Trace(string msg, Exception e) {
             // A null mutex means tracing is off or the mutex could not be created.
-            if (logFileAccessMutext == null)
+            if (logFileAccessMutex == null)
                 return;
             int thread = GetCurrentThreadId();
             int pid = GetCurrentProcessId();
@@ -117,7 +117,7 @@ namespace Galvavio.Core {
 
             // Opening and writing the file happen while the mutex is held. Write errors are
             // swallowed so they don't reach the caller, and finally always releases the mutex.
-            logFileAccessMutext.WaitOne();
+            logFileAccessMutex.WaitOne();
             try {
                 try {
                     using (StreamWriter sw = File.AppendText(logFileName)) {
@@ -129,7 +129,7 @@ namespace Galvavio.Core {
                     ;
                 }
             } finally {
-                logFileAccessMutext.ReleaseMutex();
+                logFileAccessMutex.ReleaseMutex();
             }
         }
     }

@@ -59,11 +59,10 @@ namespace Galvavio.Core {
             // Data always lands at index zero of pv. Fewer than cb bytes can come back, and zero
             // at end of stream.
             int count = netStream.Read(pv, 0, cb);
-            cb += count;
 
             // A zero pointer means the native caller does not want the count, so nothing is
             // written.
-            if (pcbRead != (IntPtr)0) {
+            if (pcbRead != IntPtr.Zero) {
                 Marshal.WriteInt32(pcbRead, count);
             }
         }
@@ -97,7 +96,7 @@ namespace Galvavio.Core {
 
             // The position reported back is the one the managed Seek returned, written as the
             // 64-bit value the caller expects.
-            if (plibNewPosition != (IntPtr)0) {
+            if (plibNewPosition != IntPtr.Zero) {
                 Marshal.WriteInt64(plibNewPosition, pos);
             }
         }
@@ -124,7 +123,7 @@ namespace Galvavio.Core {
         /// </summary>
         public void Write(byte[] pv, int cb, IntPtr pcbWritten) {
             netStream.Write(pv, 0, cb);
-            if (pcbWritten != (IntPtr)0) {
+            if (pcbWritten != IntPtr.Zero) {
                 Marshal.WriteInt32(pcbWritten, cb);
             }
         }
