@@ -16,7 +16,7 @@ namespace Galvavio.XF {
 		private static string logFileName = null;
 
 		private static String exeName = null;
-		private static Mutex logFileAccessMutext = null;
+		private static Mutex logFileAccessMutex = null;
 		private static byte[] crlf = System.Text.Encoding.ASCII.GetBytes("\r\n");
         [DllImport("kernel32.dll", CharSet=CharSet.Unicode)]
         private static extern int GetModuleFileName(IntPtr hModule, [MarshalAs(UnmanagedType.LPWStr)] StringBuilder buffer, int length);
@@ -31,11 +31,11 @@ namespace Galvavio.XF {
 				key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Galvavio\Core");
 			} catch(Exception) {}
 			if(key != null) {
-				string logTraceDiagGotValue = (string) key.GetValue("Log Trace Diagnostics");
+				string logTraceDiagnostics = (string) key.GetValue("Log Trace Diagnostics");
 				logFileName = (string) key.GetValue("Log File Name");
 				// Case-sensitive match. Without a file name, tracing stays off whatever the flag
 				// says.
-				if(logFileName != null && logTraceDiagGotValue != null) logTraces = logTraceDiagGotValue == "true";
+				if(logFileName != null && logTraceDiagnostics != null) logTraces = logTraceDiagnostics == "true";
 				key.Close();
 			}
 			if(logTraces) {
@@ -46,7 +46,7 @@ namespace Galvavio.XF {
 				try {
 					// The named mutex serialises writers across processes. If creating it fails,
 					// it stays null and Trace writes nothing.
-					logFileAccessMutext = new Mutex(false, "Galvavio Mutex");
+					logFileAccessMutex = new Mutex(false, "Galvavio Mutex");
 				} catch {}
 				Trace("Loaded {0}", System.Reflection.Assembly.GetExecutingAssembly().GetName());
 			}
@@ -70,13 +70,13 @@ namespace Galvavio.XF {
 
 		internal static void Trace(String msg, Exception e) {
 			// A null mutex means tracing is off.
-			if (logFileAccessMutext == null) return;
+			if (logFileAccessMutex == null) return;
 
 			int threadId = GetCurrentThreadId();
 			int processId = GetCurrentProcessId();
 
-			String peThreadId = threadId.ToString("X");
-			String pProcessId = processId.ToString("X");
+			String hexThreadId = threadId.ToString("X");
+			String hexProcessId = processId.ToString("X");
 
 			String logExeName = exeName;
 			// Line layout example: exe name padded to 25, process 0x1A4 as "  1A4", "/", thread
@@ -84,10 +84,10 @@ namespace Galvavio.XF {
 			String logTimestamp = DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToShortTimeString();
 			String logLevel = "TRACE:";
 			logExeName = logExeName.PadRight(25, ' ');
-			pProcessId = pProcessId.PadLeft(5);
-			peThreadId = peThreadId.PadRight(5);
+			hexProcessId = hexProcessId.PadLeft(5);
+			hexThreadId = hexThreadId.PadRight(5);
 			logTimestamp = logTimestamp.PadRight(24);
-			String logString = String.Format("{0}{1}/{2}{3}  {4} {5}", logExeName, pProcessId, peThreadId, logTimestamp, logLevel, msg);
+			String logString = String.Format("{0}{1}/{2}{3}  {4} {5}", logExeName, hexProcessId, hexThreadId, logTimestamp, logLevel, msg);
 			String stackTrace = e == null ? null : e.StackTrace;
 			// Message newlines become CRLF. The stack trace has its line breaks normalised and
 			// blank lines collapsed, and each line is indented by 8 spaces.
@@ -99,7 +99,7 @@ namespace Galvavio.XF {
 				stackTrace = stackTrace.Replace("\n\n", "\n");
 				stackTrace = "        " + stackTrace.Replace("\n", "\r\n        ");
 			}
-			logFileAccessMutext.WaitOne();
+			logFileAccessMutex.WaitOne();
 			try {
 				try {
 					// OpenOrCreate followed by seeking to the end appends. With ASCII encoding,
@@ -117,7 +117,7 @@ namespace Galvavio.XF {
 				}
 			} finally {
 				// Released in finally so a failed write never leaves other processes blocked.
-				logFileAccessMutext.ReleaseMutex();
+				logFileAccessMutex.ReleaseMutex();
 			}
 		}
 	}

@@ -29,7 +29,7 @@ namespace Galvavio.XF {
 			}
 		}
 
-		private object outprocEngine = null;
+		private XFComLib.XFDALJobClass outprocEngine = null;
 		private IntPtr inprocEngine = IntPtr.Zero;
 
 		public XFDALWrapper() {
@@ -97,7 +97,7 @@ namespace Galvavio.XF {
 						// per document, then end; log is read afterwards.
 						CheckCall(XFSrvLibImports.dalBeginXmlToFile(inprocEngine, xml, output));
 					} else {
-						((XFComLib.XFDALJobClass) outprocEngine).begin(xml, output);
+						outprocEngine.begin(xml, output);
 					}
 				}
 				catch (Exception ex) {
@@ -117,7 +117,7 @@ namespace Galvavio.XF {
 						// keep it open until the job ends.
 						CheckCall(XFSrvLibImports.dalBeginXmlToStream(inprocEngine, xml, new IStreamImpl(output)));
 					} else {
-						((XFComLib.XFDALJobClass) outprocEngine).begin(xml, new IStreamImpl(output));
+						outprocEngine.begin(xml, new IStreamImpl(output));
 					}
 				}
 				catch (Exception ex) {
@@ -135,7 +135,7 @@ namespace Galvavio.XF {
 					if(useInproc) {
 						CheckCall(XFSrvLibImports.dalBeginStreamToFile(inprocEngine, new IStreamImpl(xml), output));
 					} else {
-						((XFComLib.XFDALJobClass) outprocEngine).begin(new IStreamImpl(xml), output);
+						outprocEngine.begin(new IStreamImpl(xml), output);
 					}
 				}
 				catch (Exception ex) {
@@ -153,7 +153,7 @@ namespace Galvavio.XF {
 					if(useInproc) {
 						CheckCall(XFSrvLibImports.dalBeginStreamToStream(inprocEngine, new IStreamImpl(xml), new IStreamImpl(output)));
 					} else {
-						((XFComLib.XFDALJobClass) outprocEngine).begin(new IStreamImpl(xml), new IStreamImpl(output));
+						outprocEngine.begin(new IStreamImpl(xml), new IStreamImpl(output));
 					}
 				}
 				catch (Exception ex) {
@@ -171,7 +171,7 @@ namespace Galvavio.XF {
 					if(useInproc) {
 						CheckCall(XFSrvLibImports.dalAddDocumentUrl(inprocEngine, url, properties));
 					} else {
-						((XFComLib.XFDALJobClass) outprocEngine).addDocument(url, properties);
+						outprocEngine.addDocument(url, properties);
 					}
 				}
 				catch (Exception ex) {
@@ -189,7 +189,7 @@ namespace Galvavio.XF {
 					if(useInproc) {
 						CheckCall(XFSrvLibImports.dalAddDocumentStream(inprocEngine, new IStreamImpl(xml), properties));
 					} else {
-						((XFComLib.XFDALJobClass) outprocEngine).addDocument(new IStreamImpl(xml), properties);
+						outprocEngine.addDocument(new IStreamImpl(xml), properties);
 					}
 				}
 				catch (Exception ex) {
@@ -207,7 +207,7 @@ namespace Galvavio.XF {
 					if(useInproc) {
 						CheckCall(XFSrvLibImports.dalEnd(inprocEngine));
 					} else {
-						((XFComLib.XFDALJobClass) outprocEngine).end();
+						outprocEngine.end();
 					}
 				}
 				catch (Exception ex) {
@@ -225,7 +225,7 @@ namespace Galvavio.XF {
 					if(useInproc) {
 						CheckCall(XFSrvLibImports.dalSetProperty(inprocEngine, name, value));
 					} else {
-						((XFComLib.XFDALJobClass) outprocEngine).setProperty(name, value);
+						outprocEngine.setProperty(name, value);
 					}
 				}
 				catch (Exception ex) {
@@ -245,7 +245,7 @@ namespace Galvavio.XF {
 						if(useInproc) {
 							CheckCall(XFSrvLibImports.dalGetLog(inprocEngine, out logXml));
 						} else {
-							logXml = ((XFComLib.XFDALJobClass) outprocEngine).log;
+							logXml = outprocEngine.log;
 						}
 						return logXml;
 					}

@@ -444,8 +444,7 @@ namespace Galvavio.XF
             ICollection keys = properties.Keys;
             foreach (string key in keys)
             {
-                object val;
-                val = properties[key];
+                object val = properties[key];
                 // Only int, double and string values are forwarded; bool and any other type are
                 // skipped without notice.
                 if (val is int)
@@ -479,9 +478,8 @@ namespace Galvavio.XF
         /// </summary>
         private bool getAutoflushResponse()
         {
-            object temp;
-            temp = properties["AutoFlushResponse"];
-            if (temp == null)
+            object propertyValue = properties["AutoFlushResponse"];
+            if (propertyValue == null)
             {
                 if (outputFormat == OutputFormat.HTML)
                     return false;
@@ -489,9 +487,9 @@ namespace Galvavio.XF
             }
             else
             {
-                if (!(temp is bool))
+                if (!(propertyValue is bool))
                     return false;
-                return (bool)temp;
+                return (bool)propertyValue;
             }
         }
     }

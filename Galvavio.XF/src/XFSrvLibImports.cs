@@ -143,7 +143,7 @@ namespace Galvavio.XF
         /// Releases the server instance exactly once: the zero check plus the reset under the same
         /// lock keep a second invocation from calling exitServerInstance twice.
         /// </summary>
-        private static void OnDomainUnload (object sender, EventArgs e)
+        private static void OnProcessExit (object sender, EventArgs e)
         {
             // Locks on the type object, the same lock the static constructor takes, so startup and
             // teardown cannot interleave.
@@ -165,9 +165,8 @@ namespace Galvavio.XF
             lock (typeof (XFSrvLibImports))
             {
                 // The handler is attached before the server is started so that a started instance
-                // always has a matching exit call; it is tied to ProcessExit, not DomainUnload,
-                // despite the handler's name.
-                System.AppDomain.CurrentDomain.ProcessExit += new System.EventHandler (OnDomainUnload);
+                // always has a matching exit call at process exit.
+                System.AppDomain.CurrentDomain.ProcessExit += new System.EventHandler (OnProcessExit);
                 // If initServerInstance returns zero, the exit handler finds nothing to release
                 // and all later calls run without a server cookie.
                 srvModule = XFSrvLibImports.initServerInstance();

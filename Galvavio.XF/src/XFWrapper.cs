@@ -128,8 +128,6 @@ namespace Galvavio.XF
             {
                 try
                 {
-                    // The branch follows the current setting, not the field that was set, so a
-                    // setting changed since construction leaves the engine unreleased.
                     if (!useInproc && outprocEngine != null)
                     {
                         System.Runtime.InteropServices.Marshal.ReleaseComObject(outprocEngine);

@@ -54,7 +54,7 @@ namespace Galvavio.XF.DAL
 
         private void createJobObject()
         {
-            //Inititalize Document Object
+            //Initialize Document Object
             job = new XFDALWrapper();
 
             //Set properties in the Document Object

@@ -138,8 +138,7 @@ namespace Galvavio.XF.Remoting.Implementation
     private String UTF8ByteArrayToString(byte[] characters)
     {
       UTF8Encoding encoding = new UTF8Encoding();
-      String constructedString = encoding.GetString(characters);
-      return (constructedString);
+      return encoding.GetString(characters);
     }
 
 	}

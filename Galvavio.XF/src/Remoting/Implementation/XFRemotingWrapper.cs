@@ -84,11 +84,10 @@ namespace Galvavio.XF.Remoting.Implementation {
 			using(TraceScope traceScope = new TraceScope("XFRemotingWrapper.Convert(xml,outputFileName,engine). " + logServerMessage())) {
 				try {
 					UTF8Encoding encoding = new UTF8Encoding();
-					byte[] data = null;
 					byte[] xmlBytes = encoding.GetBytes(xml);
 					AuxiliaryServerResults auxiliaryResults;
 					RemotingProperties remotingProperties = createRemotingProperties(engine);
-					data = remoting.RemoteRender(xmlBytes, remotingProperties, out auxiliaryResults);
+					byte[] data = remoting.RemoteRender(xmlBytes, remotingProperties, out auxiliaryResults);
 					// The output file is created only after the server has returned data. A failed
 					// render leaves an existing file untouched, and FileMode.Create truncates it
 					// on success.
@@ -118,9 +117,8 @@ namespace Galvavio.XF.Remoting.Implementation {
 					RemotingProperties remotingProperties = createRemotingProperties(engine);
 					UTF8Encoding encoding = new UTF8Encoding();
 					byte[] xmlBytes = encoding.GetBytes(xml);
-					byte[] data = null;
 					AuxiliaryServerResults auxiliaryResults;
-					data = remoting.RemoteRender(xmlBytes, remotingProperties, out auxiliaryResults);
+					byte[] data = remoting.RemoteRender(xmlBytes, remotingProperties, out auxiliaryResults);
 					outputStream.Write(data, 0, data.Length);
 					engine.loadLog(auxiliaryResults);
 				} catch(RemotingException ex) {
@@ -180,7 +178,6 @@ namespace Galvavio.XF.Remoting.Implementation {
 			using(TraceScope traceScope = new TraceScope("XFRemotingWrapper.Convert(inputStream,outputStream,engine) " + logServerMessage())) {
 				try {
 					RemotingProperties remotingProperties = createRemotingProperties(engine);
-					byte[] data = null;
 					byte[] input;
 					if (inputStream is MemoryStream)
 						input = ((MemoryStream)inputStream).ToArray();
@@ -191,7 +188,7 @@ namespace Galvavio.XF.Remoting.Implementation {
 							count = inputStream.Read(input, read, input.Length - read);
 					}
 					AuxiliaryServerResults auxiliaryResults;
-					data = remoting.RemoteRender(input, remotingProperties, out auxiliaryResults);
+					byte[] data = remoting.RemoteRender(input, remotingProperties, out auxiliaryResults);
 					outputStream.Write(data, 0, data.Length);
 					engine.loadLog(auxiliaryResults);
 				} catch(RemotingException ex) {
@@ -282,8 +279,7 @@ namespace Galvavio.XF.Remoting.Implementation {
 					for (int i = 0; i != job.loadBalancingData.inputDocuments.Count; ++i) {
 						Stream stream = (Stream) job.loadBalancingData.inputDocuments[i];
 						Hashtable hashtable = (Hashtable) job.loadBalancingData.inputDocumentsProperties[i];
-						byte[] buffer = getStreamBytes(stream);
-						pInputDocuments[i] = buffer;
+						pInputDocuments[i] = getStreamBytes(stream);
 						pInputProperties[i] = hashtable;
 					}
 					AuxiliaryServerResults auxiliaryResults;
