@@ -32,8 +32,7 @@ namespace Galvavio.XF
 			if (hr != 0)
 			{
 				StringBuilder buffer = new StringBuilder(1024);
-				int nc = 0;
-				nc = FormatMessageW(FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS, System.IntPtr.Zero, hr, 1024, buffer, 1024, System.IntPtr.Zero);
+				int nc = FormatMessageW(FORMAT_MESSAGE_FROM_SYSTEM | FORMAT_MESSAGE_IGNORE_INSERTS, System.IntPtr.Zero, hr, 1024, buffer, 1024, System.IntPtr.Zero);
 				string msg = buffer.ToString(0, nc < 2 ? 0 : nc - 2);
 				throw new System.Runtime.InteropServices.COMException(msg, hr);
 			}
@@ -43,7 +42,7 @@ namespace Galvavio.XF
 		{
 			UCOMIStream stm=null;
 
-			CheckHResult(((System.IntPtr)CreateStreamOnHGlobal(System.IntPtr.Zero, 1, out stm)).ToInt32());
+			CheckHResult(CreateStreamOnHGlobal(System.IntPtr.Zero, 1, out stm).ToInt32());
 			if (stm == null)  throw new System.Exception("Can not create memory stream");
 			return stm;
 		}
@@ -52,7 +51,7 @@ namespace Galvavio.XF
 		{
 			int size;
             dest.Seek(0 ,STREAM_SEEK_SET, System.IntPtr.Zero);
-            src.Seek(0, 0);
+            src.Seek(0, SeekOrigin.Begin);
 
 			byte[] buffer = new Byte[TRANSFER_BUFFER_SIZE];
 
@@ -70,7 +69,7 @@ namespace Galvavio.XF
 			dest.SetSize(src.Length);
 
 			dest.Seek(0, STREAM_SEEK_SET, System.IntPtr.Zero);
-			src.Seek(0, 0);
+			src.Seek(0, SeekOrigin.Begin);
 		}
 
 
@@ -81,7 +80,7 @@ namespace Galvavio.XF
 			System.IntPtr dummyWritten = System.IntPtr.Zero;
         
 			src.Seek(0, STREAM_SEEK_SET, System.IntPtr.Zero);
-			dest.Seek(0, 0);
+			dest.Seek(0, SeekOrigin.Begin);
 
 			byte[] buffer = new Byte[TRANSFER_BUFFER_SIZE];
 			System.Runtime.InteropServices.STATSTG statInfo;
@@ -96,7 +95,7 @@ namespace Galvavio.XF
 				size -= count;
 			}
 			src.Seek(0, STREAM_SEEK_SET, System.IntPtr.Zero);
-			dest.Seek(0, 0);
+			dest.Seek(0, SeekOrigin.Begin);
 		}
 
 		private static int min(int c1, int c2)

@@ -37,7 +37,7 @@ namespace Galvavio.XF
 				if (qpath != null) return qpath; 
 			}
 			
-			// We could not obtai any information from the registry, so we return the default queue name
+			// We could not obtain any information from the registry, so we return the default queue name
 			return DefaultQueueName;
 		}
 		
@@ -55,7 +55,7 @@ namespace Galvavio.XF
 				if (n != null) return Int32.Parse(n); 
 			}
 			
-			// We could not obtai any information from the registry, so we return the default number of threads per queue
+			// We could not obtain any information from the registry, so we return the default number of threads per queue
 			return DefaultThreadsPerQueue;
 		}
 		
@@ -68,7 +68,7 @@ namespace Galvavio.XF
 				if (name != null) return name;
 			}
 			
-			// We could not obtai any information from the registry, so there is no custom log file name
+			// We could not obtain any information from the registry, so there is no custom log file name
 			return null;
 		}
 		

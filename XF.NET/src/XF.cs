@@ -24,7 +24,7 @@ namespace Galvavio.XF
 		/// Runs on ProcessExit. The lock and the reset to Zero make a second call do nothing, so
 		/// the shared server instance is exited at most once.
 		/// </summary>
-		private static void OnDomainUnload(object sender, EventArgs e) {
+		private static void OnProcessExit(object sender, EventArgs e) {
 			lock(typeof(XFCore))
 				if (srvModule != System.IntPtr.Zero) {
 					XFSrvLibImports.exitServerInstance(srvModule);
@@ -42,17 +42,17 @@ namespace Galvavio.XF
 				if (useInproc) {
 					// The handler is registered before the server instance is created, so the
 					// instance is released at process exit.
-					System.AppDomain.CurrentDomain.ProcessExit += new EventHandler(OnDomainUnload);
+					System.AppDomain.CurrentDomain.ProcessExit += new EventHandler(OnProcessExit);
 					// In in-process mode, one server instance is shared by every engine in the
 					// process. It lives until ProcessExit fires.
 					srvModule = XFSrvLibImports.initServerInstance();
 				}
 				// A limit of -1 means no cap on live engine objects, and no semaphore is created.
-				int i = Settings.GetMaxActiveEngineObjects();
+				int maxActiveEngineObjects = Settings.GetMaxActiveEngineObjects();
 				// With a cap, the named semaphore bounds how many XFCore instances exist at the
 				// same time.
-				if (i != -1)
-					sem = new Galvavio.Core.Semaphore(i, Settings.GetMaxActiveEngineObjectsSemaphoreName());
+				if (maxActiveEngineObjects != -1)
+					sem = new Galvavio.Core.Semaphore(maxActiveEngineObjects, Settings.GetMaxActiveEngineObjectsSemaphoreName());
 			}
 		}
 
@@ -62,12 +62,12 @@ namespace Galvavio.XF
 		/// </summary>
 		private static void CheckCall(int hresult) {
 			if (hresult != 0) {
-				string nalMsg; XFSrvLibImports.getLastErr(out nalMsg);
+				string errMsg; XFSrvLibImports.getLastErr(out errMsg);
 				// -2147467259 is E_FAIL (0x80004005). When the engine gives no message with it, a
 				// generic text is used instead of an empty one. Other codes with no message throw
 				// with an empty message.
-				if (nalMsg == "" && hresult == -2147467259) throw new System.Exception("Unspecified error");
-				else throw new System.Exception(nalMsg);
+				if (errMsg == "" && hresult == -2147467259) throw new System.Exception("Unspecified error");
+				else throw new System.Exception(errMsg);
 			}
 		}
 
@@ -743,8 +743,8 @@ namespace Galvavio.XF
 		/// </summary>
 		private static void CheckCall(int hresult) {
 			if (hresult != 0) {
-				string nalMsg; XFSrvLibImports.getLastErr(out nalMsg);
-				throw new System.Exception(nalMsg);
+				string errMsg; XFSrvLibImports.getLastErr(out errMsg);
+				throw new System.Exception(errMsg);
 			}
 		}
 

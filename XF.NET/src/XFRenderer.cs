@@ -314,8 +314,8 @@ namespace Galvavio.XF {
 		}
 
 		/// <summary>
-		/// Filled only for HTML output when renderedImagesFolder is null, keyed by image name;
-		/// Hashtable.Add throws if two renders add the same name without the table being cleared.
+		/// Filled only for HTML output when renderedImagesFolder is null, keyed by image name; an
+		/// image with the name of an earlier one replaces it.
 		/// </summary>
 		public Hashtable renderedImagesStreams {
 			get { return renderedImagesStreamsVal; }
@@ -415,13 +415,9 @@ namespace Galvavio.XF {
 
 		public void exportTo(Stream outputStream) {
 			if (t_renderer == null)	throw new Exception("You must first load a valid document using load() or loadUrl().");
-
-			try {
-				updateRenderingProperties(t_renderer);
-				t_renderer.exportToStream(outputStream);
-				transferSubdocuments(t_renderer);
-			} finally {
-			}
+			updateRenderingProperties(t_renderer);
+			t_renderer.exportToStream(outputStream);
+			transferSubdocuments(t_renderer);
 		}
 
 		public void exportTo(XFMergeContext ctx) {

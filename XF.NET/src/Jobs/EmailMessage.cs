@@ -52,53 +52,40 @@ namespace Galvavio.XF.Jobs
 		private string body = "";
 		public void SetOutput(Stream data, string jobName, string mimeType)
 		{
-			Hashtable extByMime = new Hashtable(24, .5f);
-			extByMime.Add("application/pdf"          , 0);
-			extByMime.Add("image/bmp"                , 1);
-			extByMime.Add("image/gif"                , 2);
-			extByMime.Add("image/jpeg"               , 3);
-			extByMime.Add("image/png"                , 4);
-			extByMime.Add("image/tiff"               , 5);
-			extByMime.Add("application/postscript"   , 6);
-			extByMime.Add("application/vnd.hp-PCL"   , 7);
-			extByMime.Add("image/svg+xml"            , 8);
-			extByMime.Add("text/html"                , 9);
-			extByMime.Add("application/xf-layout"    , 10);
 			string attachmentExt;
-			object extIndex = mimeType != null ? extByMime[mimeType] : null;
-			switch (extIndex != null ? (int)extIndex : -1)
+			switch (mimeType)
 			{
-				case 0:
+				case "application/pdf":
 					attachmentExt = ".pdf";
 					break;
-				case 1:
+				case "image/bmp":
 					attachmentExt = ".bmp";
 					break;
-				case 2:
+				case "image/gif":
 					attachmentExt = ".gif";
 					break;
-				case 3:
+				case "image/jpeg":
 					attachmentExt = ".jpeg";
 					break;
-				case 4:
+				case "image/png":
 					attachmentExt = ".png";
 					break;
-				case 5:
+				case "image/tiff":
 					attachmentExt = ".tiff";
 					break;
-				case 6:
+				case "application/postscript":
 					attachmentExt = ".ps";
 					break;
-				case 7:
+				case "application/vnd.hp-PCL":
 					attachmentExt = ".pcl";
 					break;
-				case 8:
+				case "image/svg+xml":
 					attachmentExt = ".svg";
 					break;
-				case 9:
+				case "text/html":
 					attachmentExt = ".html";
 					break;
-				case 10:
+				case "application/xf-layout":
 					attachmentExt = ".xlm";
 					break;
 				default:

@@ -45,7 +45,7 @@ namespace Galvavio.XF.Jobs
 		public static void SendBytesToPrinter(string szPrinterName, string documentName, IntPtr pBytes, Int32 dwCount)
 		{
 			Int32 dwError = 0, dwWritten = 0;
-			IntPtr hPrinter = new IntPtr(0);
+			IntPtr hPrinter = IntPtr.Zero;
 			DOCINFOA di = new DOCINFOA ();
 			bool bSuccess = false;
 
@@ -84,7 +84,7 @@ namespace Galvavio.XF.Jobs
 		{
 			BinaryReader br = new BinaryReader(fs);
 			Byte [] bytes = new Byte[fs.Length];
-			IntPtr pUnmanagedBytes = new IntPtr(0);
+			IntPtr pUnmanagedBytes = IntPtr.Zero;
 			int nLength = Convert.ToInt32(fs.Length);
 
 			bytes = br.ReadBytes(nLength);
