@@ -35,14 +35,12 @@ public class Log
     /// </summary>
     public LogSubset Filter(Severity severity)
     {
-        LogSubset logSubset = new LogSubset(this, severity);
-        return logSubset;
+        return new LogSubset(this, severity);
     }
 
     public override string ToString()
     {
-        string ret = new LogSubsetEnumerator(events, Severity.All).ToString();
-        return ret;
+        return new LogSubsetEnumerator(events, Severity.All).ToString();
     }
 
     public static implicit operator string(Log log)
@@ -57,8 +55,7 @@ public class Log
     {
         get
         {
-            string ret = new LogSubsetEnumerator(events, Severity.All).xml;
-            return ret;
+            return new LogSubsetEnumerator(events, Severity.All).xml;
         }
     }
 
@@ -105,8 +102,7 @@ public class LogSubset
 
     public override string ToString()
     {
-        string ret = new LogSubsetEnumerator(events, filter).ToString();
-        return ret;
+        return new LogSubsetEnumerator(events, filter).ToString();
     }
 
     public string xml
@@ -114,8 +110,7 @@ public class LogSubset
         get
         {
             // The XML serializes the whole event array, so the filter has no effect on it.
-            string ret = new LogSubsetEnumerator(events, filter).xml;
-            return ret;
+            return new LogSubsetEnumerator(events, filter).xml;
         }
     }
 }
@@ -199,8 +194,7 @@ internal class LogSubsetEnumerator : IEnumerator
             StringWriter sw = new StringWriter();
             serializer.Serialize(sw, log);
 
-            string xml = sw.GetStringBuilder().ToString();
-            return xml;
+            return sw.GetStringBuilder().ToString();
         }
     }
 }

@@ -556,11 +556,11 @@ namespace Galvavio.XF.DAL
 				this.logValue = null;
 				this.logXml = engine.log;
 			}
-			catch (Exception exception1)
+			catch (Exception e)
 			{
 				LogEvent evt = new LogEvent();
 				evt.severity = Severity.Error;
-				evt.message = "Failed to load the log: " + exception1.ToString();
+				evt.message = "Failed to load the log: " + e.ToString();
 				// A read failure is turned into a one-event log, so the Log property always has
 				// something to report.
 				this.logXml = new Log { events = new LogEvent[] { evt }}.xml;
@@ -589,11 +589,11 @@ namespace Galvavio.XF.DAL
 							System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(Log));
 							this.logValue = (Log) serializer.Deserialize(new StringReader(this.logXml));
 						}
-						catch (Exception exception1)
+						catch (Exception e)
 						{
 							LogEvent evt = new LogEvent();
 							evt.severity = Severity.Error;
-							evt.message = "Failed to deserialize log xml: " + exception1.ToString();
+							evt.message = "Failed to deserialize log xml: " + e.ToString();
 							this.logValue = new Log { events = new LogEvent[] { evt }};
 						}
 						return this.logValue;

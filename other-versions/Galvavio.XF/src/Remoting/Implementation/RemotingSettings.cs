@@ -23,8 +23,7 @@ namespace Galvavio.XF.Remoting.Implementation
             string[] remoteServers = GetRemoteServers();
             if (remoteServers == null || remoteServers.Length == 0)
             {
-                string[] result = { "localhost" };
-                return result;
+                return new string[] { "localhost" };
             }
             else
             {
@@ -75,10 +74,10 @@ namespace Galvavio.XF.Remoting.Implementation
                 if (clientKey != null)
                 {
                     string val = (string)clientKey.GetValue("Time Limit");
-                    return val == null ? 0 : Convert.ToInt32(val);
+                    return val == null ? DEFAULT_TIME_LIMIT : Convert.ToInt32(val);
                 }
                 else // default value
-                    return 0;
+                    return DEFAULT_TIME_LIMIT;
             }
         }
     }

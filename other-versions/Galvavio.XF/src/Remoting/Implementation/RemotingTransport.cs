@@ -36,14 +36,14 @@ namespace Galvavio.XF.Remoting.Implementation
                 // setup remote engine from input parameters
                 XFEngine remoteEngine = createXFEngine(remProperties);
 
-                MemoryStream inxf = new MemoryStream(inputBytes, false);
-                MemoryStream outpdf = new MemoryStream();
-                remoteEngine.Render(inxf, outpdf);
+                MemoryStream inputStream = new MemoryStream(inputBytes, false);
+                MemoryStream outputStream = new MemoryStream();
+                remoteEngine.Render(inputStream, outputStream);
 
                 results = new AuxiliaryServerResults();
                 results.logXml = getLogString(remoteEngine);
 
-                return outpdf.ToArray();
+                return outputStream.ToArray();
             }
         }
 
@@ -57,13 +57,13 @@ namespace Galvavio.XF.Remoting.Implementation
 
                 XFEngine remoteEngine = createXFEngine(remProperties);
 
-                MemoryStream outpdf = new MemoryStream();
-                remoteEngine.RenderUrl(url, outpdf);
+                MemoryStream outputStream = new MemoryStream();
+                remoteEngine.RenderUrl(url, outputStream);
     
                 results = new AuxiliaryServerResults();
                 results.logXml = getLogString(remoteEngine);
 
-                return outpdf.ToArray();
+                return outputStream.ToArray();
             }    
         }
 
@@ -89,7 +89,7 @@ namespace Galvavio.XF.Remoting.Implementation
                     );
 
                 // setup remote engine from input parameters
-                MemoryStream outpdf = new MemoryStream();
+                MemoryStream outputStream = new MemoryStream();
 
                 using (Galvavio.XF.DAL.MultipartDALJob job = new Galvavio.XF.DAL.MultipartDALJob())
                 {
@@ -102,7 +102,7 @@ namespace Galvavio.XF.Remoting.Implementation
                     }
                     job.properties["loadBalancingRequest"] = "true";
 
-                    job.Begin(new MemoryStream(jobXml), outpdf);
+                    job.Begin(new MemoryStream(jobXml), outputStream);
                     for (int i = 0; i != inputDocuments.Length; i++)
                     {
                         job.AddDocument(inputDocuments[i], inputDocumentsProperties[i]);
@@ -113,7 +113,7 @@ namespace Galvavio.XF.Remoting.Implementation
                     results.logXml = job.Log.xml;
                 }
 
-                return outpdf.ToArray();
+                return outputStream.ToArray();
             }
         }
 
@@ -152,8 +152,7 @@ namespace Galvavio.XF.Remoting.Implementation
         private string UTF8ByteArrayToString(byte[] characters)
         {
             UTF8Encoding encoding = new UTF8Encoding();
-            string constructedString = encoding.GetString(characters);
-            return (constructedString);
+            return encoding.GetString(characters);
         }
     }
 

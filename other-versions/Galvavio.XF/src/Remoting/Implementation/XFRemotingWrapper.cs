@@ -29,8 +29,7 @@ namespace Galvavio.XF.Remoting.Implementation
 
 			// The lock keeps the read-and-advance of currentServer atomic, so concurrent callers
 			// get consecutive servers instead of the same one.
-			System.Threading.Monitor.Enter(typeof(XFRemotingWrapper));
-			try
+			lock (typeof(XFRemotingWrapper))
 			{
 				// shift to the next server for load balancing
 				if (currentServer < servers.Length - 1)
@@ -75,10 +74,6 @@ namespace Galvavio.XF.Remoting.Implementation
 						 typeof(Galvavio.XF.Remoting.Implementation.XFRemotingObject), url);
 				}
 			}
-			finally
-			{
-				System.Threading.Monitor.Exit(typeof(XFRemotingWrapper));
-			}
 		}
 
 		/// <summary>
@@ -105,14 +100,13 @@ namespace Galvavio.XF.Remoting.Implementation
 					{
 						// create the byte array for the xml
 						UTF8Encoding encoding = new UTF8Encoding();
-						byte[] bResult = null;
 						// The string is sent as UTF-8 without a byte order mark, since a new
 						// UTF8Encoding() emits none through GetBytes.
 						byte[] inputBytes = encoding.GetBytes(xml);
 						AuxiliaryServerResults results;
 
 						RemotingProperties remProperties = createRemotingProperties(engine);
-						bResult = robject.RemoteRender (inputBytes, remProperties, out results);
+						byte[] bResult = robject.RemoteRender (inputBytes, remProperties, out results);
 
 						// write the result to the output file
 						using (FileStream resultFile = new System.IO.FileStream(outputFileName, System.IO.FileMode.Create))
@@ -162,14 +156,11 @@ namespace Galvavio.XF.Remoting.Implementation
 						byte[] inputBytes = encoding.GetBytes(xml);
 
 						// execute the xml on the server
-						byte[] result = null;
-						{
-							AuxiliaryServerResults results;
-							result = robject.RemoteRender (inputBytes, remProperties, out results);
-							// write the result to the output stream
-							outputStream.Write(result, 0, result.Length);
-							engine.loadLog(results);
-						}
+						AuxiliaryServerResults results;
+						byte[] result = robject.RemoteRender (inputBytes, remProperties, out results);
+						// write the result to the output stream
+						outputStream.Write(result, 0, result.Length);
+						engine.loadLog(results);
 					}
 					catch(System.Runtime.Remoting.RemotingException e)
 					{
@@ -265,7 +256,7 @@ namespace Galvavio.XF.Remoting.Implementation
 						RemotingProperties remProperties = createRemotingProperties(engine);
 
 						// Create input buffer
-						byte[] inputBytes = null;
+						byte[] inputBytes;
 						if (inputStream is MemoryStream)
 						{
 							inputBytes = ((MemoryStream)inputStream).ToArray();
@@ -426,9 +417,7 @@ namespace Galvavio.XF.Remoting.Implementation
 							Stream inputStream = job.loadBalancingData.inputDocuments[i] as Stream;
 							Hashtable inputProperties = job.loadBalancingData.inputDocumentsProperties[i] as Hashtable;
 							
-							byte[] buffer = getStreamBytes(inputStream);
-							
-							inputDocuments[i] = buffer;
+							inputDocuments[i] = getStreamBytes(inputStream);
 							inputDocumentsProperties[i] = inputProperties;
 						}
 
