@@ -48,7 +48,7 @@ namespace RunDAL
                 return;
             }
             else
-                inputDalXmlFilePath = Convert.ToString(propertyList["job"]); 
+                inputDalXmlFilePath = propertyList["job"]; 
             
             if (propertyList["out"] == null)
             {
@@ -60,7 +60,7 @@ namespace RunDAL
                 outputFilePath = getFileName(inputDalXmlFilePath)+ ".pdf";
             }
             else
-                outputFilePath = Convert.ToString(propertyList["out"]);
+                outputFilePath = propertyList["out"];
             
             if (propertyList["log"] == null)
             {
@@ -68,7 +68,7 @@ namespace RunDAL
                     printLog(LogType.Warning, "Log file parameter is not set! If you want to start logger use /log:logFile  to set logger path parameter.");
              }
             else
-                logFilePath = Convert.ToString(propertyList["log"]);
+                logFilePath = propertyList["log"];
             
             // Paths are split on commas only; spaces around a comma stay part of the path.
             if (propertyList["add"] == null)
@@ -78,7 +78,7 @@ namespace RunDAL
             }
             else
 
-                 documents = Convert.ToString(propertyList["add"]).Split(new char[] { ',' });
+                 documents = propertyList["add"].Split(new char[] { ',' });
                 
             multiPartDALJob.SetProperty("logFormat", (int)LogFormat.PlainText);
             StreamReader file = new StreamReader(inputDalXmlFilePath);
