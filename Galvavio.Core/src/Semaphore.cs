@@ -52,7 +52,7 @@ namespace Galvavio.Core {
 		/// </summary>
 		public int ReleaseSemaphore() {
 			
-			IntPtr previousCount = new IntPtr();
+			IntPtr previousCount;
 
             if (!ReleaseSemaphore(this.Handle,1,out previousCount)) {
 				throw new Win32Exception(Marshal.GetLastWin32Error());
